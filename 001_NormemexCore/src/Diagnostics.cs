@@ -100,11 +100,11 @@ public sealed class Diagnostics
         foreach (var d in catalog.Drives())
         {
             var s = catalog.Stats(d.Id);
-            var (speechTotal, speechDone) = catalog.SpeechProgress(d.Id);
+            var (speechTotal, speechLeft) = catalog.SpeechProgress(d.Id);
             out_.AppendLine($"  #{d.Id} {d.Name}: {(d.IsMounted ? "plugged in at " + d.MountPath : "unplugged")}{(d.Paused ? ", paused" : "")}" +
                             $", {d.Filesystem}{(d.Protocol is null ? "" : " over " + d.Protocol)}, {s.Files:N0} files");
             out_.AppendLine($"     waiting: thumbnails {s.Pending.Thumbnails:N0}, text {s.Pending.Text:N0}, OCR {s.Pending.Ocr:N0}, tags {s.Pending.Tags:N0}, " +
-                            $"meaning {s.Pending.Embeddings:N0}, scenes {s.PendingScenes:N0}, speech {speechDone:N0} of {speechTotal:N0}, " +
+                            $"meaning {s.Pending.Embeddings:N0}, scenes {s.PendingScenes:N0}, speech {speechTotal - speechLeft:N0} of {speechTotal:N0}, " +
                             $"read failures {catalog.ReadFailureCount(d.Id):N0}");
         }
         out_.AppendLine($"  copies still to check: {catalog.PendingHashes():N0}");

@@ -88,7 +88,7 @@ public sealed record FileRecord
 public sealed record DriveStats(
 	int Files, int Folders, long Bytes,
 	IReadOnlyDictionary<FileKind, int> ByKind,
-	(int Text, int Ocr, int Scene, int Tags, int Vec) Pending,
+	(int Thumbnails, int Passes, int Text, int Ocr, int Tags, int Embeddings) Pending,
 	int PendingScenes,
 	int Ready);
 

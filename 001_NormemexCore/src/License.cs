@@ -121,6 +121,9 @@ public sealed record License(LicenseTier Tier, string Email, DateTime Issued, Da
     }
 }
 
+/// <summary>The plans, in order: Free catalogs names and thumbnails, Personal reads inside files, Pro adds the rest.</summary>
+public enum LicenseTier { Free, Personal, Pro }
+
 /// <summary>Thrown when adding a drive on a free build would exceed <see cref="License.FreeDriveLimit"/>.</summary>
 public sealed class DriveLimitException : Exception
 {

@@ -2,6 +2,14 @@ using Docnet.Core.Exceptions;
 
 namespace Normemex.Core;
 
+/// <summary>Reads the text in a picture.</summary>
+public interface IOcrEngine
+{
+    bool Available { get; }
+    string? ReadPixels(byte[] pixels, int width, int height);
+    string? ReadImageFile(string path, int maxPixel);
+}
+
 /// <summary>OCR pass: reads text from images and the first pages of PDFs.</summary>
 public sealed class OcrPass(Catalog catalog, IOcrEngine engine) : IPass
 {

@@ -66,7 +66,7 @@ public sealed class HashPass : IPass
 
     public IReadOnlyList<Job> NextJobs(int limit)
     {
-        if (Catalog.Tier < DriveTier.Tracked) return Array.Empty<Job>();
+        if (Catalog.Tier < LicenseTier.Pro) return Array.Empty<Job>();
         // Same-size partners are counted over all files, including unmounted drives and packages.
         // Largest files come first.
         var rows = Catalog.Read(db =>
@@ -75,7 +75,7 @@ public sealed class HashPass : IPass
                 WHERE f.is_dir = 0 AND f.pkg = 0 AND f.hash IS NULL AND d.is_mounted = 1 AND d.paused = 0 AND f.size >= ? {Catalog.NotScanningSql("f.drive_id")}
                   AND f.size IN (SELECT size FROM files WHERE is_dir = 0 AND size >= ? GROUP BY size HAVING count(*) > 1)
                 ORDER BY f.size DESC LIMIT ?
-                """, MinSize, MinSize, limit).Select(FileRecord.From).ToList(), "NextJobs");
+                """, SampleHash.MinSize, SampleHash.MinSize, limit).Select(FileRecord.From).ToList(), "NextJobs");
         if (rows.Count == 0) return Array.Empty<Job>();
         var drives = Catalog.Drives().ToDictionary(d => d.Id);
         // Files whose drive is no longer listed are dropped from this batch.

@@ -3,6 +3,12 @@ namespace Normemex.Core;
 /// <summary>Dimensions and duration reported by a thumbnail maker.</summary>
 public sealed record ThumbInfo(int? Width, int? Height, double? Duration);
 
+/// <summary>Makes a thumbnail of one file at <c>outPath</c>; null when it could not.</summary>
+public interface IThumbnailMaker
+{
+    ThumbInfo? Make(string fullPath, FileKind kind, int maxSize, string outPath);
+}
+
 /// <summary>Thumbnail pass: writes the preview into the thumb cache and records
 /// dimensions/duration, clearing a recorded read failure afterwards.</summary>
 public sealed class ThumbnailPass(Catalog catalog, IThumbnailMaker maker) : IPass

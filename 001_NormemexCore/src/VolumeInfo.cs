@@ -118,7 +118,7 @@ public sealed record VolumeInfo
         // A serial of 0 (unread or genuinely zero) leaves Uuid null, so the drive gets no
         // identity.
         var serial = info?.Serial ?? 0;
-        var volume = info?.Name ?? "";
+        var volume = info?.VolumeName ?? "";
         // Without a label the name is built from the bus, for example "USB Drive (E:)". When
         // Details failed or returned null, IsExternal is false, so the drive cannot be catalogued.
         return new VolumeInfo
