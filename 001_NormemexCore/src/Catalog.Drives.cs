@@ -58,7 +58,7 @@ public sealed partial class Catalog
     }
 
     /// <summary>Deletes the file rows that <paramref name="where"/> picks, with everything stored about them.</summary>
-    static void DeleteFiles(Db db, string where, params object?[] args)
+    internal static void DeleteFiles(Db db, string where, params object?[] args)
     {
         foreach (var table in new[] { "texts", "tags", "embeddings", "scenes", "speech_segments", "media", "faces", "read_failures", "pending_opens" })
             db.Execute($"DELETE FROM {table} WHERE file_id IN (SELECT id FROM files WHERE {where})", args);
@@ -104,8 +104,8 @@ public sealed partial class Catalog
             return new DriveMatch.Known(same);
         var top = Fingerprint.TopLevel(v.Root);
         var best = drives
-            .Where(d => d.Uuid is null && (string.Equals(d.Name, v.Name, StringComparison.OrdinalIgnoreCase)
-                || (d.MediaName is not null && d.MediaName == v.Disk?.MediaName)))
+            .Where(d => string.Equals(d.Name, v.Name, StringComparison.OrdinalIgnoreCase)
+                || (d.MediaName is not null && d.MediaName == v.Disk?.MediaName))
             .Select(d => (Drive: d, Similarity: Fingerprint.Similarity(top, d.TopLevel)))
             .MaxBy(x => x.Similarity);
         return best.Drive is not null && best.Similarity >= 0.5

@@ -98,9 +98,7 @@ public sealed class Indexer(Catalog catalog)
                 db.Execute("UPDATE files SET scan_gen = ? WHERE drive_id = ? AND (? = '' OR substr(path, 1, ?) = ?)",
                     gen, driveId, rel, rel.Length + 1, rel + "/");
             p.Removed = db.Int("SELECT count(*) FROM files WHERE drive_id = ? AND scan_gen < ?", driveId, gen);
-            foreach (var table in new[] { "texts", "tags", "embeddings", "scenes", "speech_segments", "media", "faces", "read_failures", "pending_opens" })
-                db.Execute($"DELETE FROM {table} WHERE file_id IN (SELECT id FROM files WHERE drive_id = ? AND scan_gen < ?)", driveId, gen);
-            db.Execute("DELETE FROM files WHERE drive_id = ? AND scan_gen < ?", driveId, gen);
+            Catalog.DeleteFiles(db, "drive_id = ? AND scan_gen < ?", driveId, gen);
             db.Execute("UPDATE drives SET file_count = (SELECT count(*) FROM files WHERE drive_id = ? AND is_dir = 0), " +
                 "last_indexed = ?, top_level = ? WHERE id = ?",
                 driveId, Clock.Now, System.Text.Json.JsonSerializer.Serialize(Fingerprint.TopLevel(root)), driveId);
