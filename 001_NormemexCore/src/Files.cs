@@ -84,7 +84,8 @@ public sealed record FileRecord
 	};
 }
 
-/// <summary>Headline counts for one archive/drive (the detail panel).</summary>
+/// <summary>Headline counts for one archive/drive (the detail panel). <c>Pending.Passes</c> counts the
+/// files that search inside files still waits for: their text or their camera and format details.</summary>
 public sealed record DriveStats(
 	int Files, int Folders, long Bytes,
 	IReadOnlyDictionary<FileKind, int> ByKind,
