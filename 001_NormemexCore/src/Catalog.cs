@@ -40,6 +40,11 @@ public sealed partial class Catalog : IDisposable
         CREATE TABLE IF NOT EXISTS ignored (key TEXT PRIMARY KEY, name TEXT);
         CREATE TABLE IF NOT EXISTS texts (file_id INTEGER NOT NULL, source TEXT NOT NULL, text TEXT NOT NULL,
             PRIMARY KEY (file_id, source));
+        CREATE VIRTUAL TABLE IF NOT EXISTS texts_fts USING fts5 (text, content = 'texts', content_rowid = 'rowid');
+        CREATE TRIGGER IF NOT EXISTS texts_fts_insert AFTER INSERT ON texts BEGIN
+            INSERT INTO texts_fts (rowid, text) VALUES (new.rowid, new.text); END;
+        CREATE TRIGGER IF NOT EXISTS texts_fts_delete AFTER DELETE ON texts BEGIN
+            INSERT INTO texts_fts (texts_fts, rowid, text) VALUES ('delete', old.rowid, old.text); END;
         CREATE TABLE IF NOT EXISTS tags (file_id INTEGER NOT NULL, tag TEXT NOT NULL, confidence REAL NOT NULL,
             source TEXT NOT NULL);
         CREATE INDEX IF NOT EXISTS tags_file ON tags (file_id);
@@ -90,6 +95,7 @@ public sealed partial class Catalog : IDisposable
         Directory.CreateDirectory(paths.Root);
         _connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = paths.Database }.ToString());
         _connection.Open();
+        AddSearchFunctions(_connection);
         _db = new Db(_connection);
         _db.ExecuteScript(Schema);
         // A scan that was running when the program last stopped is not running now.

@@ -76,7 +76,7 @@ public static class Ffmpeg
     }
 
     /// <summary>Duration, width and height from one ffmpeg pass, with a sideways rotation folded in.</summary>
-    public static (double?, int?, int?) Probe(string file)
+    public static (double? duration, int? width, int? height) Probe(string file)
     {
         if (Path is null) return (null, null, null);
         using var p = Process.Start(Start(["-i", file]))!;

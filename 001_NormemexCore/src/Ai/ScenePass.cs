@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Numerics.Tensors;
-using Normemex.Core.Db;
 using Normemex.Core.Scan;
 
 namespace Normemex.Core.Ai;
@@ -100,7 +99,7 @@ public sealed class ScenePass : IPass
             // scene's first frame, and counts once it adds up.
             last = frame; lastLook = look;
 
-            var tags = string.Join(", ", clip.Tags(frame, 3, 0.12f).Select(x => Smart.CleanTag(x.tag)));
+            var tags = string.Join(", ", clip.Tags(frame, 3, 0.12f).Select(x => Smart.CleanTag(x.Label)));
 
             var text = "";
             var ocr = Ocr;
