@@ -50,15 +50,20 @@ public sealed partial class Catalog
         "SELECT t, text, tags FROM scenes WHERE file_id = ? ORDER BY t", fileId)
         .Select(r => (r.Dbl("t"), r.Str("text"), r.Str("tags"))).ToList());
 
-    /// <summary>Keeps what the file says about how it was made, and marks the meta pass done.</summary>
-    internal void StoreMedia(long fileId, MediaInfo m) => Write(db =>
+    /// <summary>
+    /// Keeps what the file says about how it was made and marks the meta pass done; a file that
+    /// says nothing (null or empty) keeps no row and is finished without a result.
+    /// </summary>
+    internal void StoreMedia(long fileId, MediaInfo? m) => Write(db =>
     {
-        db.Execute("""
-            INSERT OR REPLACE INTO media (file_id, make, model, lens, codec, profile, fps, bit_depth, hdr, log, shot_at,
-                iso, focal_mm, audio_channels, bit_rate) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)
-            """, fileId, m.Make, m.Model, m.Lens, m.Codec, m.Profile, m.Fps, m.BitDepth, m.Hdr, m.Log, m.ShotAt,
-            m.Iso, m.FocalMm, m.AudioChannels, m.BitRate);
-        db.Execute("UPDATE files SET pass_meta = 1 WHERE id = ?", fileId);
+        db.Execute("DELETE FROM media WHERE file_id = ?", fileId);
+        if (m is { IsEmpty: false })
+            db.Execute("""
+                INSERT INTO media (file_id, make, model, lens, codec, profile, fps, bit_depth, hdr, log, shot_at,
+                    iso, focal_mm, audio_channels, bit_rate) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)
+                """, fileId, m.Make, m.Model, m.Lens, m.Codec, m.Profile, m.Fps, m.BitDepth, m.Hdr, m.Log, m.ShotAt,
+                m.Iso, m.FocalMm, m.AudioChannels, m.BitRate);
+        db.Execute("UPDATE files SET pass_meta = ? WHERE id = ?", m is { IsEmpty: false } ? 1 : 2, fileId);
     });
 
     /// <summary>The caption's camera and format line of each file that has one.</summary>

@@ -15,9 +15,7 @@ public sealed class MetaPass(Catalog catalog) : IPass
     public void Process(Job job)
     {
         if (job.FullPath is not { } path) return;
-        // A missing file, and one that says nothing about itself, are finished without a result.
-        var info = File.Exists(path) ? MediaInfo.Read(path, job.File.Kind) : null;
-        if (info is null || info.IsEmpty) Catalog.SetPass("pass_meta", 2, job.File.Id);
-        else Catalog.StoreMedia(job.File.Id, info);
+        // A missing file says nothing about itself either; a changed one loses what it said before.
+        Catalog.StoreMedia(job.File.Id, File.Exists(path) ? MediaInfo.Read(path, job.File.Kind) : null);
     }
 }

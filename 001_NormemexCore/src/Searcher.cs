@@ -116,10 +116,10 @@ public sealed class Searcher(Catalog catalog)
     {
         var (why, from, hay, at) = Legs[leg];
         var words = terms.Concat(phrases).ToList();
-        string Found(string _) => $"instr(lower({hay}), ?) > 0";
-        var score = string.Join(" + ", words.Select(w => $"({Found(w)})"));
-        var need = string.Join(" AND ", phrases.Select(Found)
-            .Append(terms.Count > 0 ? "(" + string.Join(" OR ", terms.Select(Found)) + ")" : "1"));
+        var found = $"instr(lower({hay}), ?) > 0";
+        var score = string.Join(" + ", words.Select(_ => $"({found})"));
+        var need = string.Join(" AND ", phrases.Select(_ => found)
+            .Concat(terms.Count > 0 ? ["(" + string.Join(" OR ", terms.Select(_ => found)) + ")"] : []));
         var args = new List<object?>(words);
         var match = "";
         if (why == "text")
@@ -147,13 +147,12 @@ public sealed class Searcher(Catalog catalog)
         {
             var f = FileRecord.From(r);
             var text = r.Str("hay");
-            var found = words.Where(w => text.Contains(w, StringComparison.OrdinalIgnoreCase));
             return new Hit(f, r.Int("hits"), leg, why switch
             {
                 // A file found by its folders but not by every word in its own name is "path".
                 "name" => words.Count(w => f.Name.Contains(w, StringComparison.OrdinalIgnoreCase)) == r.Int("hits") ? "filename" : "path",
                 "tag" => "tag: " + text,
-                "text" => "text: " + string.Join(", ", found),
+                "text" => "text: " + string.Join(", ", words.Where(w => text.Contains(w, StringComparison.OrdinalIgnoreCase))),
                 "scene" => "scene: " + text.Trim(),
                 _ => "said: “" + text.Trim() + "”",
             }, r.DblOrNull("at"));

@@ -51,7 +51,7 @@ public class MetaTests
         WriteCameraJpeg(Path.Combine(folder, "shot.jpg"), "FUJIFILM", "X100V");
         MakeMedia("-i", "color=c=blue:s=3840x2160:r=30", "-t", "0.2", "-c:v", "libx264", "-preset", "ultrafast",
             "-pix_fmt", "yuv420p", Path.Combine(folder, "take.mp4"));
-        SearchTests.Add(t, folder);
+        var card = SearchTests.Add(t, folder);
         var thumbs = new ThumbnailPass(t.Catalog, new FfmpegThumbs());
         foreach (var job in thumbs.NextJobs(10)) thumbs.Process(job);
         var meta = new MetaPass(t.Catalog);
@@ -88,6 +88,13 @@ public class MetaTests
         Assert.Empty(s.Search("4k 30p"));
         Assert.Equal("take.mp4", Assert.Single(s.Search("take", rate24)).File.Name);
         Assert.Equal(["x100", "4k", "30p"], s.CameraAndFormatWords("x100 holiday 4k 30p"));
+
+        // A picture written again without its camera data loses what it said once it is read again.
+        MakeMedia("-i", "color=c=gray:s=16x16", "-frames:v", "1", Path.Combine(folder, "shot.jpg"));
+        File.SetLastWriteTime(Path.Combine(folder, "shot.jpg"), DateTime.Now.AddHours(1));
+        using (var manager = new DriveManager(t.Catalog)) manager.Reindex(card)!.Wait();
+        foreach (var job in meta.NextJobs(10)) meta.Process(job);
+        Assert.Empty(t.Catalog.Facets().Cameras);
     }
 
     [Fact]
