@@ -128,8 +128,9 @@ public sealed class Searcher(Catalog catalog)
             // token the index holds.
             string Quote(string w) => "\"" + w.Replace("\"", "\"\"") + "\"";
             bool Token(string w) => w.Any(char.IsLetterOrDigit);
+            var loose = string.Join(" OR ", terms.Where(Token).Select(t => Quote(t) + "*"));
             var fts = string.Join(" AND ", phrases.Where(Token).Select(Quote)
-                .Append(string.Join(" OR ", terms.Where(Token).Select(t => Quote(t) + "*"))).Where(s => s.Length > 0));
+                .Concat(loose.Length > 0 ? ["(" + loose + ")"] : []));
             if (fts.Length == 0) return [];
             match = "texts_fts MATCH ? AND";
             args.Add(fts);
