@@ -32,4 +32,6 @@ public sealed class CatalogPaths
     /// </summary>
     public string ScenePath(long driveId, long fileId, double t) => Path.Combine(Thumbs, driveId.ToString(), $"{fileId}_s{(long)Math.Round(t * 1000)}.jpg");
     public string FramePath(long driveId, long fileId, int index) => Path.Combine(Thumbs, driveId.ToString(), $"{fileId}_{index}.jpg");
+    /// <summary>A face's crop sits beside its file's thumbnail, so removing the drive removes it too.</summary>
+    public string FacePath(long driveId, long fileId, long faceId) => Path.Combine(Thumbs, driveId.ToString(), $"{fileId}_f{faceId}.jpg");
 }
