@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Normemex.Core.Db;
 using Normemex.Core.Scan;
 
 namespace Normemex.Core.Ai;
@@ -32,7 +31,7 @@ public sealed class SpeechPass : IPass
     public IReadOnlyList<Job> NextJobs(int limit)
     {
         // All four must hold. The setting must be exactly "1".
-        if (Catalog.Tier < Facts.Tier2 || Catalog.Setting(EnabledSetting) != "1"
+        if (Catalog.Tier < LicenseTier.Pro || Catalog.Setting(EnabledSetting) != "1"
             || !Engine.Available || !Ffmpeg.Available)
             return Array.Empty<Job>();
 
