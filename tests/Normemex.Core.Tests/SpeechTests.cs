@@ -39,6 +39,8 @@ public class SpeechTests
         Assert.Equal([(0.1, 0.5, "harbour lights"), (2.0, 2.4, "tripod down")],
             t.Catalog.Speech(files["talk.wav"].Id).Select(s => (Math.Round(s.T0, 3), Math.Round(s.T1, 3), s.Text)));
         Assert.Empty(t.Catalog.Speech(files["broken.mp3"].Id));
+        var heard = Assert.Single(new Searcher(t.Catalog).Search("harbour"));
+        Assert.Equal(("talk.wav", "said: “harbour lights”", 0.1), (heard.File.Name, heard.Why, heard.SceneTime));
         Assert.Equal((2, 0), t.Catalog.SpeechProgress(added.Id));
 
         // Listening again replaces the transcript; the repeats at the chunk seams fold into one line.
