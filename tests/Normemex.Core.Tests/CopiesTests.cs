@@ -15,16 +15,9 @@ public class CopiesTests
     public void Copies_across_two_drives_are_found_added_up_reviewed_and_backed()
     {
         using var t = new TempCatalog();
-        var manager = new DriveManager(t.Catalog);
+        var a = SearchTests.Add(t, "A", ("a/clip.mov", X), ("a/copy.mov", X), ("w.mov", W), ("y.mov", Y), ("notes.txt", "hello"));
         var bPath = t.Folder("B", ("clip.mov", X), ("w.mov", W), ("z1.mov", Z), ("z2.mov", Z), ("gone1.bin", V), ("gone2.bin", V));
-        Drive Add(string folder)
-        {
-            var d = manager.AddFolder(folder)!;
-            manager.Reindex(t.Catalog.Drive(d.Id)!)!.Wait();
-            return t.Catalog.Drive(d.Id)!;
-        }
-        var a = Add(t.Folder("A", ("a/clip.mov", X), ("a/copy.mov", X), ("w.mov", W), ("y.mov", Y), ("notes.txt", "hello")));
-        var b = Add(bPath);
+        var b = SearchTests.Add(t, bPath);
 
         Assert.Equal(new BackupStatus(0, 5, 1_180_000), t.Catalog.BackupStatus(a.Id));
         // Unreadable files get an empty hash; two of them are not copies of each other.
@@ -51,7 +44,7 @@ public class CopiesTests
 
         // A further copy brings the set back.
         File.WriteAllText(Path.Combine(bPath, "again.mov"), X);
-        manager.Reindex(b)!.Wait();
+        using (var manager = new DriveManager(t.Catalog)) manager.Reindex(b)!.Wait();
         HashAll(t.Catalog);
         var back = t.Catalog.DuplicateSets(DuplicateFilter.All, false)[0];
         Assert.Equal((300_000L, 4, false), (back.Size, back.Copies, back.Reviewed));

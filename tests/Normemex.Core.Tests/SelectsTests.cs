@@ -6,9 +6,7 @@ public class SelectsTests
     public void Selects_are_kept_in_order_with_notes_and_export_to_three_formats()
     {
         using var t = new TempCatalog();
-        var manager = new DriveManager(t.Catalog);
-        var added = manager.AddFolder(t.Folder("A", ("shoot/clip.mov", "not really a film")))!;
-        manager.Reindex(t.Catalog.Drive(added.Id)!)!.Wait();
+        var added = SearchTests.Add(t, "A", ("shoot/clip.mov", "not really a film"));
         var clip = t.Catalog.Children(added.Id, "shoot").Single();
         var media = new SelectMedia { Path = @"E:\shoot\clip.mov", Duration = 60, HasVideo = true, HasAudio = true };
 

@@ -25,9 +25,7 @@ public class SpeechTests
         var folder = t.Folder("A", ("broken.mp3", "not a sound in it"));
         using (var ffmpeg = Process.Start("/usr/bin/ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "sine=frequency=440:duration=3",
             Path.Combine(folder, "talk.wav")])) ffmpeg.WaitForExit();
-        var manager = new DriveManager(t.Catalog);
-        var added = manager.AddFolder(folder)!;
-        manager.Reindex(t.Catalog.Drive(added.Id)!)!.Wait();
+        var added = SearchTests.Add(t, folder);
         var files = t.Catalog.Children(added.Id, "").ToDictionary(f => f.Name);
         Assert.Equal((2, 2), t.Catalog.SpeechProgress(added.Id));
 
