@@ -30,20 +30,11 @@ public class PassTests
         return Encoding.ASCII.GetBytes(pdf.ToString());
     }
 
-    static (TempCatalog, Drive) Catalogued(params (string Path, string Text)[] files)
-    {
-        var t = new TempCatalog();
-        var m = new DriveManager(t.Catalog);
-        var d = m.AddFolder(t.Folder("A", files))!;
-        m.Reindex(t.Catalog.Drive(d.Id)!)!.Wait();
-        return (t, t.Catalog.Drive(d.Id)!);
-    }
-
     [Fact]
     public void TheTextPassStoresTheTextOfPlainFilesAndPdfs()
     {
-        var (t, d) = Catalogued(("notes.txt", "harbour lights at dusk"), ("scan.pdf", ""));
-        using var _ = t;
+        using var t = new TempCatalog();
+        var d = SearchTests.Add(t, "A", ("notes.txt", "harbour lights at dusk"), ("scan.pdf", ""));
         File.WriteAllBytes(Path.Combine(d.MountRoot!, "scan.pdf"), Pdf("Invoice for the lighthouse"));
         var pass = new TextPass(t.Catalog);
         // The pass's own query, behind its Personal gate.
@@ -61,8 +52,8 @@ public class PassTests
     [Fact]
     public void TheCopiesPassHashesAndMarksUnreadableFiles()
     {
-        var (t, d) = Catalogued(("a.bin", new string('a', 300_000)), ("b.bin", new string('b', 300_000)));
-        using var _ = t;
+        using var t = new TempCatalog();
+        var d = SearchTests.Add(t, "A", ("a.bin", new string('a', 300_000)), ("b.bin", new string('b', 300_000)));
         var pass = new HashPass(t.Catalog);
         Assert.Empty(pass.NextJobs(10)); // copies are Pro
         var jobs = t.Catalog.Children(d.Id, "").Select(f => new Job(f, d)).ToList();
@@ -87,8 +78,8 @@ public class PassTests
     [Fact]
     public void TheSchedulerRunsABatchAndReportsItsState()
     {
-        var (t, d) = Catalogued(("a.jpg", "x"), ("b.jpg", "y"));
-        using var _ = t;
+        using var t = new TempCatalog();
+        var d = SearchTests.Add(t, "A", ("a.jpg", "x"), ("b.jpg", "y"));
         using var scheduler = new Scheduler(t.Catalog);
         scheduler.Passes.Add(new ThumbnailPass(t.Catalog, new CopyMaker()));
         var states = new List<SchedulerState>();
@@ -107,8 +98,8 @@ public class PassTests
     [Fact]
     public void TheDiagnosticReportNamesDrivesTheirWorkAndTheLog()
     {
-        var (t, d) = Catalogued(("a.txt", "x"));
-        using var _ = t;
+        using var t = new TempCatalog();
+        var d = SearchTests.Add(t, "A", ("a.txt", "x"));
         Diagnostics.Shared.Folder = t.Root;
         Diagnostics.Shared.Note("something worth knowing");
         var report = Diagnostics.Report(t.Catalog, null, "1.2.0");
