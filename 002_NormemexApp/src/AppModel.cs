@@ -8,6 +8,7 @@ using System.Windows.Threading;
 using Normemex.App.Shell;
 using Normemex.Core;
 using Normemex.Core.Ai;
+using License = Normemex.Core.License;
 
 namespace Normemex.App;
 
@@ -234,7 +235,7 @@ public sealed class AppModel : Observable, IDisposable
             case DriveEvent.DriveLimitReached l:
                 Notify?.Invoke(
                     $"{l.Volume.Name} wasn't cataloged",
-                    $"The free version of Normemex catalogs {DriveManager.FreeDriveLimit} drives.");
+                    $"The free version of Normemex catalogs {License.FreeDriveLimit} drives.");
                 break;
 
             case DriveEvent.Unreadable un:
@@ -413,7 +414,7 @@ public sealed class AppModel : Observable, IDisposable
 
             var (files, stats, drv, speech, lines) = t.Result;
             foreach (var f in files)
-                Entries.Add(new EntryItem(f, drv, null, paths, media: lines.GetValueOrDefault(f.Id)));
+                Entries.Add(new EntryItem(f, drv, "", paths, mediaLine: lines.GetValueOrDefault(f.Id)));
 
             DriveSummary = Summary(drv, stats, speech);
             ShowTrash(drv);
@@ -596,7 +597,7 @@ public sealed class AppModel : Observable, IDisposable
     /// </summary>
     public bool ShowGrid => _layout == "grid" ||
         (_layout == "auto" && Results.Count > 0 &&
-         Results.Count(r => r.File.Kind is FileKind.Video or FileKind.Photo) * 2 >= Results.Count);
+         Results.Count(r => r.File.Kind is FileKind.Video or FileKind.Image) * 2 >= Results.Count);
 
     private void RaiseLayout()
     {
@@ -849,9 +850,9 @@ public sealed class AppModel : Observable, IDisposable
         switch (kind)
         {
             case "video": f.Kinds.Add(FileKind.Video); break;
-            case "photo": f.Kinds.Add(FileKind.Photo); break;
+            case "photo": f.Kinds.Add(FileKind.Image); break;
             case "audio": f.Kinds.Add(FileKind.Audio); break;
-            case "doc": f.Kinds.Add(FileKind.Document); break;
+            case "doc": f.Kinds.Add(FileKind.Doc); break;
         }
 
         if (drive == "plugged") f.MountedOnly = true;
@@ -1119,6 +1120,9 @@ public sealed class AppModel : Observable, IDisposable
     private string? _filterCamera, _filterResolution, _filterCodec;
     private int? _filterRate;
     private long? _filterPerson;
+
+    public bool MediaFiltersActive => _filterCamera is not null || _filterResolution is not null
+        || _filterRate is not null || _filterCodec is not null || _filterPerson is not null;
 
     public string FilterCameraText => IsPro ? _filterCamera ?? "Any camera" : "Camera";
     public string FilterFormatText
@@ -1487,7 +1491,7 @@ public sealed class AppModel : Observable, IDisposable
         {
             var license = StoredLicense;
             if (license is null)
-                return "Free: " + DriveManager.FreeDriveLimit + " drives, name search and thumbnails. " +
+                return "Free: " + License.FreeDriveLimit + " drives, name search and thumbnails. " +
                        "Personal unlocks unlimited drives, text inside documents, OCR, AI tags, visual search and indexing progress. " +
                        "Pro adds duplicates, speech transcripts, in and out marks, export to Resolve and Premiere, search by camera and format, and Find people.";
 
@@ -1873,7 +1877,7 @@ public sealed class AppModel : Observable, IDisposable
         // fraction of 0.8, shown as 80%.
         void Add(long total, long left) { units += total; waiting += Math.Min(left, total); }
 
-        Add(s.Files, s.Pending.Thumbs);
+        Add(s.Files, s.Pending.Thumbnails);
         Add(s.Files, s.Pending.Passes);
         if (ocr && d.OcrEnabled) Add(s.Files, s.Pending.Ocr);
         if (smart && d.TagsEnabled) Add(s.Files, s.Pending.Tags);
@@ -1919,7 +1923,7 @@ public sealed class AppModel : Observable, IDisposable
         }
         catch (DriveLimitException)
         {
-            return $"The free version of Normemex catalogs {DriveManager.FreeDriveLimit} drives. Personal and Pro catalog as many as you like.";
+            return $"The free version of Normemex catalogs {License.FreeDriveLimit} drives. Personal and Pro catalog as many as you like.";
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)
         {

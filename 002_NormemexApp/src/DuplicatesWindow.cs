@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
@@ -295,6 +296,6 @@ public sealed class DuplicatesWindow : Window
 	void ShowInLibrary(CopyRow c)
 	{
 		// Build the item directly from the copy's record and drive.
-		App.Current.ShowLibraryAt(new EntryItem(c.File, c.Drive, null, _m.Catalog.Paths));
+		App.Current.ShowLibraryAt(new EntryItem(c.File, c.Drive, "", _m.Catalog.Paths));
 	}
 }

@@ -13,7 +13,7 @@ namespace Normemex.App;
 
 public partial class MainWindow : Window
 {
-    const string PricingUrl = "https://vendor.example/normemex/#pricing";
+    const string PricingUrl = AppModel.PricingUrl;
 
     readonly AppModel _m;
 

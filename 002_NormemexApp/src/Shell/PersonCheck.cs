@@ -2,7 +2,7 @@ using Windows.Graphics.Imaging;
 using Windows.Media.FaceAnalysis;
 using Windows.Security.Cryptography;
 using Normemex.Core.Ai;
-using Normemex.Core.Diagnostics;
+using static Normemex.Core.Diagnostics;
 
 namespace Normemex.App.Shell;
 

@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using Normemex.Core;
 using Normemex.Core.Ai;
-using Normemex.Core.Diagnostics;
 
 namespace Normemex.App.Shell;
 

@@ -13,7 +13,7 @@ namespace Normemex.App.Shell;
 /// </summary>
 public sealed class WpfPixelLoader : IPixelLoader
 {
-    public (byte[] rgb, int w, int h)? Load(string path, int shortSide)
+    public (byte[] Rgb, int W, int H)? Load(string path, int shortSide)
     {
         try
         {
