@@ -31,7 +31,7 @@ public partial class App : Application
         var menu = new Forms.ContextMenuStrip();
         menu.Items.Add("Open Normemex", null, (_, _) => ShowLibrary());
         menu.Items.Add("Search…", null, (_, _) => _panel.ShowCentered());
-        menu.Items.Add("Quit", null, (_, _) => Shutdown());
+        menu.Items.Add("Quit", null, (_, _) => Quit());
         using (var icon = GetResourceStream(new Uri("pack://application:,,,/Assets/icon-64.png")).Stream)
         using (var bitmap = new System.Drawing.Bitmap(icon))
             _tray = new Forms.NotifyIcon
@@ -58,6 +58,13 @@ public partial class App : Application
         _tray.Dispose();
         _m.Dispose();
         base.OnExit(e);
+    }
+
+    /// <summary>Shutting down closes the main window, which must not then say it is still running.</summary>
+    public void Quit()
+    {
+        _toldTray = true;
+        Shutdown();
     }
 
     void Balloon(string title, string text) => _tray.ShowBalloonTip(5000, title, text, Forms.ToolTipIcon.None);

@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
-using System.Windows;
 using Normemex.Core;
 
 namespace Normemex.App;
@@ -21,7 +20,7 @@ public sealed partial class UpdateWindow
             var progress = new Progress<double>(p => _status.Text = $"Downloading… {(int)(p * 100)}%");
             var installer = await Updater.DownloadAsync(_info, progress, _cancel.Token);
             Process.Start(new ProcessStartInfo(installer) { UseShellExecute = true, Verb = "runas" });
-            Application.Current.Shutdown();
+            App.Current.Quit();
         }
         catch (Exception e) when (e is HttpRequestException or IOException or InvalidDataException
                                     or OperationCanceledException or Win32Exception)
