@@ -96,12 +96,16 @@ public partial class App : Application
     public void ShowDuplicates() => Open(ref _duplicates, () => new DuplicatesWindow(_m));
     public void ShowSelects() => Open(ref _selects, () => new SelectsWindow(_m));
 
-    /// <summary>Marking plays the clip, so its drive must be plugged in; without Pro the Selects window says what it is.</summary>
+    /// <summary>
+    /// Marking plays the clip, so its drive must be plugged in now (the row may be older than the
+    /// plug); without Pro the Selects window says what selects are.
+    /// </summary>
     public void MarkInOut(EntryItem item)
     {
         if (!_m.IsPro) { ShowSelects(); return; }
-        if (item.File.FullPath(item.Drive) is { } path) new MarkWindow(_m, item, path).Show();
-        else MessageBox.Show($"Plug in {item.Drive.Name} to mark in and out on {item.Name}.", "Normemex");
+        if (_m.Catalog.Drive(item.Drive.Id) is { } drive && item.File.FullPath(drive) is { } path)
+            new MarkWindow(_m, item, path).Show();
+        else Balloon($"Plug in {item.Drive.Name}", $"Marking in and out plays {item.Name}, so its drive has to be plugged in.");
     }
 
     /// <summary>One window of each kind: a second ask brings the open one forward.</summary>
