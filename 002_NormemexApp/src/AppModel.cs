@@ -82,7 +82,7 @@ public sealed class AppModel : Observable, IDisposable
 
         _searchDelay = new DispatcherTimer(
             TimeSpan.FromMilliseconds(180), DispatcherPriority.Background,
-            (_, _) => { _searchDelay.Stop(); RunSearch(); }, _ui);
+            (_, _) => { _searchDelay!.Stop(); RunSearch(); }, _ui);
         // The DispatcherTimer constructor that takes a handler starts the timer at once. Stopping
         // it here means the first tick comes only after SearchText restarts it. The handler also
         // stops the timer, so a burst of typing gives exactly one RunSearch, 180 ms after the last

@@ -24,7 +24,7 @@ public partial class SearchPanel : Window
         // The callback stops the timer, so each pause in typing runs at most one search, and every
         // keystroke restarts the 140 ms wait.
         _delay = new(TimeSpan.FromMilliseconds(140), System.Windows.Threading.DispatcherPriority.Background,
-            (_, _) => { _delay.Stop(); Search(); }, Dispatcher);
+            (_, _) => { _delay!.Stop(); Search(); }, Dispatcher);
         // This constructor starts the timer at once, so stop it to keep a search from running
         // before anything is typed.
         _delay.Stop();
