@@ -99,10 +99,10 @@ public sealed partial class Catalog
         var drives = Drives().Where(d => !d.IsFolder).ToList();
         if (v.Uuid is not null)
             return drives.FirstOrDefault(d => d.Uuid == v.Uuid) is { } byId ? new DriveMatch.Known(byId) : new DriveMatch.Unknown();
-        var fingerprint = FingerprintOf(v);
+        var top = Fingerprint.TopLevel(v.Root);
+        var fingerprint = Fingerprint.Make(v.Filesystem, v.TotalBytes, top);
         if (drives.FirstOrDefault(d => d.Uuid is null && d.Fingerprint == fingerprint) is { } same)
             return new DriveMatch.Known(same);
-        var top = Fingerprint.TopLevel(v.Root);
         var best = drives
             .Where(d => string.Equals(d.Name, v.Name, StringComparison.OrdinalIgnoreCase)
                 || (d.MediaName is not null && d.MediaName == v.Disk?.MediaName))

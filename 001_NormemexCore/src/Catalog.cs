@@ -154,7 +154,7 @@ public sealed partial class Catalog : IDisposable
     const string LicenseKeySetting = "licenseKey", LeaseSetting = "licenseLease", LastSeenSetting = "licenseLastSeen";
 
     /// <summary>The stored licence's tier while the stored lease is good for this computer; otherwise Free.</summary>
-    public LicenseTier Tier => StoredLicense() is { } license && LicenseStanding().Good ? license.Tier : LicenseTier.Free;
+    public LicenseTier Tier => StoredLicense() is { } license && StandingOf(license).Good ? license.Tier : LicenseTier.Free;
 
     /// <summary>The verified licence for the saved key, whether or not its lease is good; null without one.</summary>
     public License? StoredLicense()
@@ -183,9 +183,11 @@ public sealed partial class Catalog : IDisposable
     });
 
     /// <summary>What the stored lease says, without asking the server. Needs a stored licence.</summary>
-    public LicenseLease.Standing LicenseStanding()
+    public LicenseLease.Standing LicenseStanding() =>
+        StoredLicense() is { } license ? StandingOf(license) : LicenseLease.Standing.OnHold(LicenseLease.NeedsInternet);
+
+    LicenseLease.Standing StandingOf(License license)
     {
-        if (StoredLicense() is not { } license) return LicenseLease.Standing.OnHold(LicenseLease.NeedsInternet);
         DateTime? lastSeen = double.TryParse(Setting(LastSeenSetting), System.Globalization.CultureInfo.InvariantCulture, out var s)
             ? Clock.ToDate(s) : null;
         return LicenseLease.StandingOf(Setting(LeaseSetting), license, LicenseLease.DeviceCode(), DateTime.UtcNow, lastSeen);
