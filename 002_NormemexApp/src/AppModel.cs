@@ -301,8 +301,12 @@ public sealed class AppModel : Observable, IDisposable
             // Activity text lives only on the list items, so it is carried across the rebuild by
             // id.
             var activity = Drives.ToDictionary(d => d.Id, d => d.Activity);
+            // The sidebar writes back a null selection while the list is empty; that is not the
+            // person choosing no drive, so the setter ignores it.
+            _rebuilding = true;
             Drives.Clear();
             foreach (var d in all) Drives.Add(new DriveItem(d) { Activity = activity.GetValueOrDefault(d.Id, "") });
+            _rebuilding = false;
         }
 
         var keepSelection = Drives.FirstOrDefault(d => d.Id == keep) ?? Drives.FirstOrDefault();
@@ -334,6 +338,8 @@ public sealed class AppModel : Observable, IDisposable
 
     public bool HasDrives => Drives.Count > 0;
 
+    bool _rebuilding;
+
     // --- Selection and navigation ------------------------------------
 
     public DriveItem? SelectedDrive
@@ -342,7 +348,7 @@ public sealed class AppModel : Observable, IDisposable
         set
         {
             // Reference comparison: assigning the same item again does not reset the folder.
-            if (ReferenceEquals(_selectedDrive, value)) return;
+            if (_rebuilding || ReferenceEquals(_selectedDrive, value)) return;
             _selectedDrive = value;
             Raise(nameof(SelectedDrive));
             CurrentFolder = "";

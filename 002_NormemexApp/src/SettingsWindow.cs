@@ -54,7 +54,8 @@ public sealed class SettingsWindow : Window
 
         Section("Speech transcripts", page);
         var speech = Switch("Transcribe what's said in video and audio (Pro)", m, nameof(AppModel.SpeechEnabled), m.SetSpeechEnabled);
-        speech.IsEnabled = m.IsPro;
+        // Follows the plan, so activating or removing a licence here takes effect at once.
+        speech.SetBinding(IsEnabledProperty, new System.Windows.Data.Binding(nameof(AppModel.IsPro)) { Source = m });
         Add(speech);
         Add(Live(nameof(AppModel.SpeechStatus)));
         Add(Ux.Row(Ux.Button("Remove the Speech Model", m.RemoveSpeechModel)));
@@ -62,7 +63,7 @@ public sealed class SettingsWindow : Window
         Section("Find people", page);
         Add(Ux.Text(AppModel.PeoplePrivacy, "Sub", wrap: true));
         var faces = Switch("Find people in photos and video (Pro)", m, nameof(AppModel.FacesEnabled), m.SetFacesEnabled);
-        faces.IsEnabled = m.IsPro;
+        faces.SetBinding(IsEnabledProperty, new System.Windows.Data.Binding(nameof(AppModel.IsPro)) { Source = m });
         Add(faces);
         Add(Live(nameof(AppModel.FacesStatus)));
         var facesSaid = Ux.Text(m.FacesProblem ?? "", "Sub", wrap: true);
