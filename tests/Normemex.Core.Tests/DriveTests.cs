@@ -175,14 +175,17 @@ public class DriveTests
     }
 
     [Fact]
-    public void PassesThatDoNotApplyStartFinished()
+    public void PassesThatDoNotApplyToAKindStartFinished()
     {
+        using var t = new TempCatalog();
+        var d = SearchTests.Add(t, "A", ("a.jpg", "1"), ("b.pdf", "2"), ("c.wav", "3"), ("d.mov", "4"), ("e.zip", "5"));
+        var states = t.Catalog.Read(db => db.Query("""
+            SELECT name, pass_thumb || pass_text || pass_ocr || pass_tags || pass_vec || pass_scene || pass_speech
+                || pass_faces || pass_meta AS s FROM files ORDER BY name
+            """).Select(r => r.Str("s")));
         // thumbnails, text, OCR, tags, meaning, scenes, speech, faces, details
-        Assert.Equal([0, 2, 0, 0, 0, 2, 2, 0, 0], Indexer.StartStates("jpg"));
-        Assert.Equal([0, 0, 0, 2, 0, 2, 2, 2, 2], Indexer.StartStates("pdf"));
-        Assert.Equal([0, 2, 2, 2, 0, 2, 0, 2, 0], Indexer.StartStates("wav"));
-        Assert.Equal([0, 2, 2, 0, 0, 0, 0, 0, 0], Indexer.StartStates("mov"));
-        Assert.Equal([0, 2, 2, 2, 0, 2, 2, 2, 2], Indexer.StartStates("zip"));
+        Assert.Equal(["020002200", "000202222", "022202020", "022000000", "022202222"], states);
+        Assert.Equal(1, t.Catalog.Stats(d.Id).Pending.Text);
     }
 
     [Fact]
