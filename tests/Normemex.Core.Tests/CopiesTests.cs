@@ -12,7 +12,7 @@ public class CopiesTests
     }
 
     [Fact]
-    public void Copies_across_two_drives_are_found_added_up_reviewed_and_backed()
+    public void CopiesAcrossTwoDrivesAreFoundAddedUpReviewedAndBacked()
     {
         using var t = new TempCatalog();
         var a = SearchTests.Add(t, "A", ("a/clip.mov", X), ("a/copy.mov", X), ("w.mov", W), ("y.mov", Y), ("notes.txt", "hello"));

@@ -37,7 +37,7 @@ public sealed class FacesTests : IDisposable
         ? Directory.GetFiles(Catalog.Paths.Thumbs, "*_f*.jpg", SearchOption.AllDirectories) : [];
 
     [Fact]
-    public void Faces_group_into_people_that_can_be_named()
+    public void FacesGroupIntoPeopleThatCanBeNamed()
     {
         var drive = Add("photos", "a.jpg", "b.jpg", "c.jpg");
         Catalog.StoreFaces(drive.Id, Id(drive, "a.jpg"), [Face(Vector(1, 0))]);
@@ -58,7 +58,7 @@ public sealed class FacesTests : IDisposable
     }
 
     [Fact]
-    public void SortPerson_sorts_candidates_by_the_confirmed_faces_and_twice_changes_nothing()
+    public void SortPersonSortsCandidatesByTheConfirmedFacesAndTwiceChangesNothing()
     {
         var drive = Add("photos", "a.jpg", "b.jpg");
         var u = Vector(1, 0, 0, 0);
@@ -90,7 +90,7 @@ public sealed class FacesTests : IDisposable
     }
 
     [Fact]
-    public void The_folder_asked_for_first_is_looked_in_first_pictures_before_clips()
+    public void TheFolderAskedForFirstIsLookedInFirstPicturesBeforeClips()
     {
         var drive = Add("drive", "Trips/b.mp4", "Trips/a.jpg", "Trips2/c.jpg", "d.jpg");
         Catalog.SetFacesFirst(drive.Id, "Trips");
@@ -112,7 +112,7 @@ public sealed class FacesTests : IDisposable
     }
 
     [Fact]
-    public void A_drive_left_out_gets_no_jobs_and_deleting_face_data_leaves_nothing()
+    public void ADriveLeftOutGetsNoJobsAndDeletingFaceDataLeavesNothing()
     {
         var photos = Add("photos", "a.jpg", "b.txt");
         var other = Add("other", "c.jpg");
@@ -131,7 +131,7 @@ public sealed class FacesTests : IDisposable
     }
 
     [Fact]
-    public void Looking_at_a_file_again_replaces_its_faces_and_drops_the_group_left_empty()
+    public void LookingAtAFileAgainReplacesItsFacesAndDropsTheGroupLeftEmpty()
     {
         var drive = Add("photos", "a.jpg", "b.jpg");
         Catalog.StoreFaces(drive.Id, Id(drive, "a.jpg"), [Face(Vector(1))]);
@@ -143,7 +143,7 @@ public sealed class FacesTests : IDisposable
     }
 
     [Fact]
-    public void Faces_of_older_models_are_looked_at_again_and_other_thresholds_regroup()
+    public void FacesOfOlderModelsAreLookedAtAgainAndOtherThresholdsRegroup()
     {
         var drive = Add("photos", "a.jpg", "b.jpg", "c.jpg");
         Catalog.StoreFaces(drive.Id, Id(drive, "a.jpg"), [Face(Vector(1, 0))]);

@@ -3,7 +3,7 @@ namespace Normemex.Core.Tests;
 public class SelectsTests
 {
     [Fact]
-    public void Selects_are_kept_in_order_with_notes_and_export_to_three_formats()
+    public void SelectsAreKeptInOrderWithNotesAndExportToThreeFormats()
     {
         using var t = new TempCatalog();
         var added = SearchTests.Add(t, "A", ("shoot/clip.mov", "not really a film"));

@@ -19,7 +19,7 @@ public class SpeechTests
     }
 
     [Fact]
-    public void Speech_is_heard_in_chunks_cleaned_stored_and_requeued()
+    public void SpeechIsHeardInChunksCleanedStoredAndRequeued()
     {
         using var t = new TempCatalog();
         var folder = t.Folder("A", ("broken.mp3", "not a sound in it"));
