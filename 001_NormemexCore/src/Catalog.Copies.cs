@@ -89,11 +89,10 @@ public sealed partial class Catalog
     /// </summary>
     public BackupStatus BackupStatus(long driveId)
     {
-        var r = Read(db => db.QueryOne("""
+        var r = Read(db => db.QueryOne($"""
             SELECT coalesce(sum(f.size) FILTER (WHERE f.hash <> '' AND EXISTS (SELECT 1 FROM files o
                     WHERE o.size = f.size AND o.hash = f.hash AND o.drive_id <> f.drive_id AND o.is_dir = 0)), 0) AS backed,
-                coalesce(sum(f.size) FILTER (WHERE f.hash IS NULL AND f.pkg = 0 AND f.size >= ?
-                    AND f.size IN (SELECT size FROM files WHERE is_dir = 0 AND size >= ? GROUP BY size HAVING count(*) > 1)), 0) AS unknown,
+                coalesce(sum(f.size) FILTER (WHERE {UnhashedSql}), 0) AS unknown,
                 coalesce(sum(f.size), 0) AS total
             FROM files f WHERE f.drive_id = ? AND f.is_dir = 0
             """, SampleHash.MinSize, SampleHash.MinSize, driveId))!;

@@ -99,10 +99,17 @@ public sealed partial class Catalog
     });
 
     /// <summary>Files the copies pass still has to hash, plugged in or not.</summary>
-    public int PendingHashes() => Read(db => db.Int("""
-        SELECT count(*) FROM files WHERE is_dir = 0 AND pkg = 0 AND hash IS NULL AND size >= ?
+    public int PendingHashes() => Read(db => db.Int(
+        $"SELECT count(*) FROM files WHERE is_dir = 0 AND {UnhashedSql}", SampleHash.MinSize, SampleHash.MinSize));
+
+    /// <summary>
+    /// A file the copies pass still has to hash, over the columns of <c>files</c> unqualified,
+    /// with <see cref="SampleHash.MinSize"/> for both placeholders.
+    /// </summary>
+    const string UnhashedSql = """
+        pkg = 0 AND hash IS NULL AND size >= ?
           AND size IN (SELECT size FROM files WHERE is_dir = 0 AND size >= ? GROUP BY size HAVING count(*) > 1)
-        """, SampleHash.MinSize, SampleHash.MinSize));
+        """;
 
     // ---- Read failures and pending opens -----------------------------------------------------
 
