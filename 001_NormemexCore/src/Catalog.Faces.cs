@@ -125,6 +125,10 @@ public sealed partial class Catalog
         """).Select(r => new Person(r.Long("id"), r.Str("name"), r.Bool("hidden"), r.Int("faces"), r.Int("files"),
             r.Int("review"), r.LongOrNull("cover"))).ToList());
 
+    /// <summary>Where the faces pass keeps the crop of <paramref name="faceId"/>; null when there is no such face.</summary>
+    public string? FaceCropPath(long faceId) => Read(db => db.QueryOne("SELECT drive_id, file_id FROM faces WHERE id = ?", faceId)
+        is { } r ? Paths.FacePath(r.Long("drive_id"), r.Long("file_id"), faceId) : null);
+
     /// <summary>Names a person or group; "" leaves it unnamed.</summary>
     public void NamePerson(long personId, string name) =>
         Write(db => db.Execute("UPDATE people SET name = ? WHERE id = ?", name, personId));

@@ -26,13 +26,11 @@ public sealed class Searcher(Catalog catalog)
     MediaVocabulary Vocabulary => _vocabulary ??= new MediaVocabulary(Catalog.Facets().Cameras.Select(c => c.Name));
 
     /// <summary>
-    /// Camera and format words, and the Camera and Format menus, are Pro: below it the query is
-    /// read without them.
+    /// Camera and format words, people's names, and the Camera, Format and Person menus, are Pro:
+    /// below it the query is read without them.
     /// </summary>
     public IReadOnlyList<SearchResult> Search(string query, SearchFilters? filters = null) =>
-        Catalog.Tier >= LicenseTier.Pro
-            ? Find(query, filters, Vocabulary)
-            : Find(query, filters is null ? null : filters with { Media = [] }, null);
+        Find(query, filters, Catalog.Tier >= LicenseTier.Pro);
 
     /// <summary>The words of <paramref name="query"/> that Pro would read as a camera or a format.</summary>
     public IReadOnlyList<string> CameraAndFormatWords(string query) =>
@@ -57,12 +55,12 @@ public sealed class Searcher(Catalog catalog)
 
     sealed record Hit(FileRecord File, double Score, int Leg, string Why, double? At);
 
-    /// <summary>The search itself, reading camera and format words with <paramref name="media"/> when given.</summary>
-    internal IReadOnlyList<SearchResult> Find(string query, SearchFilters? filters, MediaVocabulary? media)
+    /// <summary>The search itself, reading camera and format words and people when <paramref name="pro"/>.</summary>
+    internal IReadOnlyList<SearchResult> Find(string query, SearchFilters? filters, bool pro)
     {
         var drives = Catalog.Drives();
-        var q = Parse(query, drives, media);
-        if (filters is not null) q.Filters = SearchFilters.Merge(q.Filters, filters);
+        var q = pro ? Parse(query, drives, Vocabulary) : QueryParser.Parse(query, drives);
+        if (filters is not null) q.Filters = SearchFilters.Merge(q.Filters, pro ? filters : filters with { Media = [], PersonIds = [] });
         if (q.Filters.Impossible) return [];
         var (where, filterArgs) = FilterSql(q.Filters);
         var terms = q.Terms.Select(t => t.ToLowerInvariant()).Distinct().ToList();

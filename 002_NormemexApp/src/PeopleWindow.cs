@@ -8,10 +8,11 @@ namespace Normemex.App;
 public sealed class PeopleWindow : Window
 {
     readonly AppModel _m;
-    readonly ListBox _list = new() { Style = Ux.S("PlainList"), DisplayMemberPath = nameof(Row.Line) };
+    readonly ListBox _list = new() { Style = Ux.S("PlainList") };
     readonly TextBlock _summary = Ux.Text("", "Sub", 13, true);
 
-    sealed record Row(Person Person, string Line);
+    /// <summary><paramref name="Face"/> is the crop of the person's clearest face, so they can be told apart before naming.</summary>
+    sealed record Row(Person Person, string Line, string? Face);
 
     public PeopleWindow(AppModel m)
     {
@@ -40,6 +41,20 @@ public sealed class PeopleWindow : Window
         page.Children.Add(box);
         Content = page;
 
+        // The face crop, left of the line; with no crop on disk the converter gives no image and the line stands alone.
+        var template = new FrameworkElementFactory(typeof(StackPanel));
+        template.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        template.SetValue(MarginProperty, new Thickness(12, 6, 12, 6));
+        var face = new FrameworkElementFactory(typeof(Image));
+        face.SetBinding(Image.SourceProperty, new System.Windows.Data.Binding(nameof(Row.Face)) { Converter = new ThumbConverter(), ConverterParameter = "80" });
+        face.SetValue(HeightProperty, 40.0);
+        face.SetValue(MarginProperty, new Thickness(0, 0, 10, 0));
+        template.AppendChild(face);
+        var line = new FrameworkElementFactory(typeof(TextBlock));
+        line.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(Row.Line)));
+        line.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
+        template.AppendChild(line);
+        _list.ItemTemplate = new DataTemplate { VisualTree = template };
         _list.MouseDoubleClick += (_, _) => NamePerson();
         m.PeopleChanged += Load;
         Closed += (_, _) => m.PeopleChanged -= Load;
@@ -50,7 +65,8 @@ public sealed class PeopleWindow : Window
     {
         var people = _m.Catalog.People().Where(p => !p.Hidden).ToList();
         _list.ItemsSource = people.Select(p => new Row(p,
-            $"{(p.Name.Length > 0 ? p.Name : "Not named yet")} · {Fmt.Count(p.Files, "file", "files")}")).ToList();
+            $"{(p.Name.Length > 0 ? p.Name : "Not named yet")} · {Fmt.Count(p.Files, "file", "files")}",
+            p.CoverFaceId is { } cover ? _m.Catalog.FaceCropPath(cover) : null)).ToList();
         _summary.Text = people.Count == 0
             ? "No one found yet. Turn on Find people in Settings, then plug in a drive with photos or video."
             : Fmt.Count(people.Count, "person", "people") + ". Name someone and search their name.";

@@ -85,7 +85,7 @@ public static class Ux
         double total = 0;
         foreach (var part in text.Trim().Split(':'))
         {
-            if (!double.TryParse(part, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var n)) return null;
+            if (!double.TryParse(part, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var n) || !double.IsFinite(n)) return null;
             total = total * 60 + n;
         }
         return total;

@@ -80,6 +80,33 @@ public class DriveTests
     }
 
     [Fact]
+    public void ASerialLessVolumeIsOnboardedAndOnceChosenIsKnownAtItsNextMount()
+    {
+        using var t = new TempCatalog();
+        var root = t.Folder("G", ("Clips/a.mp4", "x"), ("Music/b.mp3", "y"));
+        var m = new DriveManager(t.Catalog);
+        var events = Events(m);
+        var v = Volume(root, null, "Stick");
+
+        m.HandleMount(v);
+        Assert.IsType<DriveEvent.NeedsOnboarding>(Assert.Single(events));
+        var d = m.CatalogNewDrive(v, "Stick", "blue", waitForNames: true);
+
+        // Its layout changed while away, so it is only offered; once chosen it is known without a question.
+        m.HandleUnmount(root);
+        Directory.CreateDirectory(Path.Combine(root, "Photos"));
+        events.Clear();
+        m.HandleMount(v);
+        var offer = Assert.Single(events.OfType<DriveEvent.Ambiguous>());
+        m.MergeIntoExisting(offer.Volume, offer.Candidate.Id);
+        m.HandleUnmount(root);
+        events.Clear();
+        m.HandleMount(v);
+        Assert.DoesNotContain(events, e => e is DriveEvent.Ambiguous);
+        Assert.Equal(d.Id, Assert.Single(events.OfType<DriveEvent.Mounted>()).Drive.Id);
+    }
+
+    [Fact]
     public void TheFreeVersionRefusesAThirdDrive()
     {
         using var t = new TempCatalog();

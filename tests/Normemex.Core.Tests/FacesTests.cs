@@ -47,13 +47,15 @@ public sealed class FacesTests : IDisposable
         var people = Catalog.People();
         Assert.Equal([(2, 2), (1, 1)], people.Select(p => (p.Faces, p.Files)));
         Assert.Equal(3, Crops().Length);
+        // The People window shows each person's cover face from its crop.
+        Assert.Contains(Catalog.FaceCropPath(people[0].CoverFaceId!.Value), Crops());
         Assert.Equal(1, PassFaces(Id(drive, "c.jpg")));
 
         Catalog.NamePerson(people[0].Id, "Ada Lovelace");
         Assert.Equal("Ada Lovelace", Catalog.People()[0].Name);
         var searcher = new Searcher(Catalog);
-        Assert.Equal(["a.jpg", "b.jpg"], searcher.Search("ada lovelace").Select(r => r.File.Name).Order());
-        Assert.Equal(["a.jpg", "b.jpg"], searcher.Search("", new SearchFilters { PersonIds = [people[0].Id] })
+        Assert.Equal(["a.jpg", "b.jpg"], searcher.Find("ada lovelace", null, true).Select(r => r.File.Name).Order());
+        Assert.Equal(["a.jpg", "b.jpg"], searcher.Find("", new SearchFilters { PersonIds = [people[0].Id] }, true)
             .Select(r => r.File.Name).Order());
     }
 

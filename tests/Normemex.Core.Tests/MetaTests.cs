@@ -73,15 +73,14 @@ public class MetaTests
 
         // The Pro path reads camera and format words, and the menus' choices.
         var s = new Searcher(t.Catalog);
-        var vocabulary = new MediaVocabulary(facets.Cameras.Select(c => c.Name));
-        List<string> Pro(string query, SearchFilters? filters = null) => s.Find(query, filters, vocabulary).Select(r => r.File.Name).ToList();
+        List<string> Pro(string query, SearchFilters? filters = null) => s.Find(query, filters, true).Select(r => r.File.Name).ToList();
         Assert.Equal(["shot.jpg"], Pro("x100"));
         Assert.Equal(["take.mp4"], Pro("4k 30p"));
         Assert.Empty(Pro("4k 24p"));
         Assert.Equal(["shot.jpg"], Pro("shot", new SearchFilters { Media = { new(MediaWhat.Camera, "X100V") } }));
         var rate24 = new SearchFilters { Media = { new(MediaWhat.Rate, R: 24) } };
         Assert.Empty(Pro("take", rate24));
-        Assert.Equal("4K 30p · H.264", s.Find("take", null, vocabulary).Single().MediaLine);
+        Assert.Equal("4K 30p · H.264", s.Find("take", null, true).Single().MediaLine);
 
         // Below Pro the same words are plain words, the menus' choices are dropped, and the
         // words Pro would have taken are named.

@@ -100,7 +100,9 @@ public class SearchTests
         Assert.Equal((12.5, "scene: HARBOUR TOURS dock"), (scene.SceneTime, scene.Why));
         var said = Assert.Single(s.Search("walrus"));
         Assert.Equal((30.0, "b.mp4"), (said.SceneTime, said.File.Name));
-        Assert.Equal(["d.jpg"], Names(s.Search("ann lee")));
+        // People are Pro: behind the gate the name finds the person's files, below it nothing.
+        Assert.Equal(["d.jpg"], Names(s.Find("ann lee", null, true)));
+        Assert.Empty(s.Search("ann lee"));
         Assert.Equal([(4.0, "", "lighthouse, coast"), (12.5, "HARBOUR TOURS", "dock")], t.Catalog.Scenes(ids["a.mp4"]));
     }
 }
