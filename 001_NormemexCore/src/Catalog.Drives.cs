@@ -79,16 +79,14 @@ public sealed partial class Catalog
     public void MarkMounted(long driveId, VolumeInfo v) => Write(db => db.Execute(
         "UPDATE drives SET is_mounted = 1, mount_path = ?, last_seen = ? WHERE id = ?", v.Root, Clock.Now, driveId));
 
-    /// <summary>Refreshes what the volume says about itself on each mount, its fingerprint included.</summary>
-    public void RecordMount(long driveId, VolumeInfo v)
-    {
-        var top = Fingerprint.TopLevel(v.Root);
-        Write(db => db.Execute("""
-            UPDATE drives SET filesystem = ?, total_bytes = ?, used_bytes = ?, fingerprint = ?, top_level = ?,
-                solid_state = coalesce(?, solid_state), media_name = coalesce(?, media_name) WHERE id = ?
-            """, v.Filesystem, v.TotalBytes, v.UsedBytes, Fingerprint.Make(v.Filesystem, v.TotalBytes, top),
-            System.Text.Json.JsonSerializer.Serialize(top), v.Disk?.SolidState, v.Disk?.MediaName, driveId));
-    }
+    /// <summary>
+    /// Refreshes what the volume says about itself on each mount, its fingerprint included; the
+    /// name pass keeps the top-level list.
+    /// </summary>
+    public void RecordMount(long driveId, VolumeInfo v) => Write(db => db.Execute("""
+        UPDATE drives SET filesystem = ?, total_bytes = ?, used_bytes = ?, fingerprint = ?,
+            solid_state = coalesce(?, solid_state), media_name = coalesce(?, media_name) WHERE id = ?
+        """, v.Filesystem, v.TotalBytes, v.UsedBytes, FingerprintOf(v), v.Disk?.SolidState, v.Disk?.MediaName, driveId));
 
     /// <summary>Keeps the mount path, so the drive's last place is still known.</summary>
     public void MarkUnmounted(long driveId) => Write(db => db.Execute(

@@ -34,10 +34,11 @@ public sealed class Searcher(Catalog catalog)
 
     /// <summary>The words of <paramref name="query"/> that Pro would read as a camera or a format.</summary>
     public IReadOnlyList<string> CameraAndFormatWords(string query) =>
-        Parse(query, Catalog.Drives(), Vocabulary).Filters.Media.Select(m => m.SaidAs ?? m.Value ?? "").Distinct().ToList();
+        Parse(query, Catalog.Drives()).Filters.Media.Select(m => m.SaidAs ?? m.Value ?? "").Distinct().ToList();
 
-    ParsedQuery Parse(string query, IReadOnlyList<Drive> drives, MediaVocabulary? media) =>
-        QueryParser.Parse(query, drives, media, Catalog.Read(db => db.Query("SELECT id, name FROM people WHERE name <> ''")
+    /// <summary>The query as Pro reads it: with camera and format words, and people's names.</summary>
+    ParsedQuery Parse(string query, IReadOnlyList<Drive> drives) =>
+        QueryParser.Parse(query, drives, Vocabulary, Catalog.Read(db => db.Query("SELECT id, name FROM people WHERE name <> ''")
             .Select(r => (r.Long("id"), r.Str("name"))).ToList()));
 
     /// <summary>
@@ -59,7 +60,7 @@ public sealed class Searcher(Catalog catalog)
     internal IReadOnlyList<SearchResult> Find(string query, SearchFilters? filters, bool pro)
     {
         var drives = Catalog.Drives();
-        var q = pro ? Parse(query, drives, Vocabulary) : QueryParser.Parse(query, drives);
+        var q = pro ? Parse(query, drives) : QueryParser.Parse(query, drives);
         if (filters is not null) q.Filters = SearchFilters.Merge(q.Filters, pro ? filters : filters with { Media = [], PersonIds = [] });
         if (q.Filters.Impossible) return [];
         var (where, filterArgs) = FilterSql(q.Filters);
