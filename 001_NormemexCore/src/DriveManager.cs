@@ -145,8 +145,8 @@ public sealed class DriveManager : IDisposable
 
     public void Remove(Drive d)
     {
-        // Stops the name pass before the drive's rows go.
-        CancelIndex(d.Id);
+        // Stops the name pass, and waits for it, before the drive's rows go.
+        if (CancelIndex(d.Id) is { } pass) Task.WaitAny(pass);
         // Marks the drive as ignored so that reconnecting it does not prompt for onboarding again.
         Catalog.SetIgnored(d.Uuid ?? ("fp:" + d.Fingerprint), true);
         Catalog.RemoveDrive(d.Id);
@@ -193,34 +193,45 @@ public sealed class DriveManager : IDisposable
     {
         var root = drive.MountRoot;
         if (root == null) return null;
-        CancelIndex(drive.Id);
         var cts = new CancellationTokenSource();
-        var task = Task.Factory.StartNew(() =>
+        Task task;
+        // The old pass is cancelled and replaced under one lock, and the new one starts only once
+        // the old one has ended.
+        lock (_lock)
         {
-            try
+            var old = CancelIndex(drive.Id) ?? Task.CompletedTask;
+            task = old.ContinueWith(_ =>
             {
-                // Passing the token to StartNew means a pass cancelled before it starts never
-                // runs. Other exception types propagate out of the task and skip the DrivesChanged
-                // below.
-                var p = Indexer.FastLane(drive.Id, root, p => Emit(new DriveEvent.Indexing(p)), cts.Token);
-                if (Catalog.Drive(drive.Id) is { } d) Emit(new DriveEvent.IndexFinished(d, p));
-            }
-            catch (Exception e) when (e is IOException or UnauthorizedAccessException
-                                              or Microsoft.Data.Sqlite.SqliteException)
-            {
-                System.Diagnostics.Trace.WriteLine("reading file names stopped: " + drive.Name + ": " + e.Message);
-            }
-            Emit(new DriveEvent.DrivesChanged());
-        }, cts.Token, TaskCreationOptions.LongRunning, TaskScheduler.Default);
-        lock (_lock) _indexTasks[drive.Id] = (task, cts);
+                try
+                {
+                    // Passing the token means a pass cancelled before it starts never runs; the lazy
+                    // cancellation still waits for the pass before it. Other exception types propagate
+                    // out of the task and skip the DrivesChanged below.
+                    var p = Indexer.FastLane(drive.Id, root, p => Emit(new DriveEvent.Indexing(p)), cts.Token);
+                    if (Catalog.Drive(drive.Id) is { } d) Emit(new DriveEvent.IndexFinished(d, p));
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException
+                                                  or Microsoft.Data.Sqlite.SqliteException)
+                {
+                    System.Diagnostics.Trace.WriteLine("reading file names stopped: " + drive.Name + ": " + e.Message);
+                }
+                Emit(new DriveEvent.DrivesChanged());
+            }, cts.Token, TaskContinuationOptions.LongRunning | TaskContinuationOptions.LazyCancellation, TaskScheduler.Default);
+            _indexTasks[drive.Id] = (task, cts);
+        }
         return task;
     }
 
-    void CancelIndex(long driveId)
+    /// <summary>Signals the drive's pass to stop and hands it back, so a caller can wait for it.</summary>
+    Task? CancelIndex(long driveId)
     {
         lock (_lock)
             if (_indexTasks.Remove(driveId, out var entry))
+            {
                 entry.Cts.Cancel();
+                return entry.Task;
+            }
+        return null;
     }
 
     public bool Open(FileRecord file, bool reveal = false)
@@ -260,10 +271,10 @@ public sealed class DriveManager : IDisposable
         if (!OperatingSystem.IsWindows()) return;
         if (reveal)
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"/select,\"{path}\"")
-            { UseShellExecute = false });
+            { UseShellExecute = false })?.Dispose();
         else
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path)
-            { UseShellExecute = true });
+            { UseShellExecute = true })?.Dispose();
     }
 
     public void Dispose()

@@ -31,7 +31,7 @@ public sealed record FileRecord
 	public int Pkg { get; init; }
 
 	/// <summary>True when the file owes package bit 1 and its <c>Size</c> is still 0.</summary>
-	public bool SizePending => Pkg == 1 && Size == 0;
+	public bool SizePending => (Pkg & 1) != 0 && Size == 0;
 
 	/// <summary>Parent directory path, "" for the root folder.</summary>
 	public string ParentPath

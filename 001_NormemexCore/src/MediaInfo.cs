@@ -25,7 +25,7 @@ public sealed partial record MediaInfo
     public int? Iso { get; set; }
     public double? FocalMm { get; set; }
     public int? AudioChannels { get; set; }
-    public int? BitRate { get; set; }     // bits per second
+    public long? BitRate { get; set; }     // bits per second
 
     internal static MediaInfo From(Row r) => new()
     {
@@ -42,7 +42,7 @@ public sealed partial record MediaInfo
         Iso = r.IntOrNull("iso"),
         FocalMm = r.DblOrNull("focal_mm"),
         AudioChannels = r.IntOrNull("audio_channels"),
-        BitRate = r.IntOrNull("bit_rate"),
+        BitRate = r.LongOrNull("bit_rate"),
     };
 
     /// <summary>
@@ -549,7 +549,7 @@ public sealed partial record MediaInfo
             // neither is standard the fps reading stands.
             Fps = fps;
             if (KbRe.Match(spec) is { Success: true } kb)
-                BitRate = int.Parse(kb.Groups[1].Value) * 1000;
+                BitRate = long.Parse(kb.Groups[1].Value) * 1000;
             break;
         }
         // Reads the layout of the first audio stream only. An unlisted layout with no "N channels"

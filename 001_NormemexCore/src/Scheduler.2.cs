@@ -180,6 +180,8 @@ public sealed class Scheduler : IDisposable
                 _wake.WaitOne(IdleWait);
             }
         }
+        // Only this thread deals to the queue, so adding ends here, once no batch is being dealt.
+        _queue?.CompleteAdding();
     }
     public TimeSpan IdleWait { get; set; } = TimeSpan.FromSeconds(20);
 
@@ -252,8 +254,9 @@ public sealed class Scheduler : IDisposable
     bool SafeBattery() { try { return OnBattery(); } catch { return false; } }
 
     /// <summary>
-    /// Workers finish what is already queued and then leave their loop.
+    /// The scheduler thread finishes the batch it is dealing, and workers finish what is queued
+    /// and then leave their loop.
     /// </summary>
-    public void Dispose() { _stop.Cancel(); _wake.Set(); _queue?.CompleteAdding(); }
+    public void Dispose() { _stop.Cancel(); _wake.Set(); }
 
 }

@@ -215,11 +215,11 @@ public static class TextExtractor
 
     /// <summary>
     /// Group 1 is a control word with an optional signed parameter and consumes one delimiting
-    /// space. Group 3 is a hex byte escape and group 4 an escaped symbol. Raw CR/LF carry no
-    /// content in RTF.
+    /// space. Group 3 is a hex byte escape and group 4 an escaped symbol, or the \* that marks an
+    /// ignorable destination. Raw CR/LF carry no content in RTF.
     /// </summary>
     private static readonly Regex RtfControl = new(
-        @"\\([a-z]{1,32})(-?\d{1,10})? ?|\\'([0-9a-fA-F]{2})|\\([\\{}~_\-])|[{}]|\r|\n",
+        @"\\([a-z]{1,32})(-?\d{1,10})? ?|\\'([0-9a-fA-F]{2})|\\([\\{}~_\-*])|[{}]|\r|\n",
         RegexOptions.Compiled);
 
     public static string Rtf(string rtf)
@@ -282,6 +282,9 @@ public static class TextExtractor
                     sb.Append(Encoding.Latin1.GetString(
                         [Convert.ToByte(m.Groups[3].Value, 16)]));
             }
+            // An ignorable destination is one this reader does not know, so its whole group is dropped.
+            else if (m.Groups[4].Value == "*")
+                skipping = true;
             else if (m.Groups[4].Success)
                 sb.Append(m.Groups[4].Value == "~" ? ' ' : m.Groups[4].Value[0]);
         }

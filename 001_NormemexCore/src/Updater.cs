@@ -29,6 +29,9 @@ public static class Updater
             // A missing or null "version" gives TryParse a null, which fails and rejects the feed.
             if (!Version.TryParse(root.GetProperty("version").GetString(), out var version))
                 return null;
+            // A two-part version gets its zero build, so the three-part form that names, shows and
+            // skips the update exists.
+            if (version.Build < 0) version = new Version(version.Major, version.Minor, 0);
             var url = root.GetProperty("url").GetString() ?? "";
             // Lowercased here so it compares directly with the lowercased hash in DownloadAsync.
             // SHA-256 is 32 bytes, so 64 hex characters.
@@ -142,19 +145,19 @@ public static class Updater
             }
         }
 
-        // Verify before anything executes it.
+        // Verify before anything executes it. The file is closed before the check, so a
+        // mismatch can delete it.
+        string hash;
         await using (var f = File.OpenRead(dest))
-        {
             // ToHexString returns uppercase, and the feed's hash was lowercased.
-            var hash = Convert.ToHexString(await SHA256.HashDataAsync(f, ct)).ToLowerInvariant();
-            if (hash != info.Sha256)
-            {
-                // A file that fails the check is removed, so no unverified installer stays on
-                // disk.
-                File.Delete(dest);
-                throw new InvalidDataException(
-                    "The update didn't download correctly (checksum mismatch). Try again later.");
-            }
+            hash = Convert.ToHexString(await SHA256.HashDataAsync(f, ct)).ToLowerInvariant();
+        if (hash != info.Sha256)
+        {
+            // A file that fails the check is removed, so no unverified installer stays on
+            // disk.
+            File.Delete(dest);
+            throw new InvalidDataException(
+                "The update didn't download correctly (checksum mismatch). Try again later.");
         }
         return dest;
     }

@@ -115,8 +115,8 @@ public sealed record VolumeInfo
         catch (IOException) { }
 
         var isSystem = string.Equals(root, WindowsDisks.SystemRoot, StringComparison.OrdinalIgnoreCase);
-        // A serial of 0 (unread or genuinely zero) leaves Uuid null, so the drive gets no
-        // identity.
+        // A serial of 0 (unread or genuinely zero), or a size that could not be read, leaves Uuid
+        // null, so the drive gets no identity rather than a second one.
         var serial = info?.Serial ?? 0;
         var volume = info?.VolumeName ?? "";
         // Without a label the name is built from the bus, for example "USB Drive (E:)". When
@@ -132,7 +132,7 @@ public sealed record VolumeInfo
                     "SD card" or "memory card" => "Memory Card",
                     _ => "Drive",
                 } + $" ({root.TrimEnd('\\')})",
-            Uuid = serial != 0 ? Identity(serial, total) : null,
+            Uuid = serial != 0 && total > 0 ? Identity(serial, total) : null,
             Filesystem = info?.FileSystem ?? drive.DriveFormat,
             TotalBytes = total,
             AvailableBytes = free,

@@ -32,13 +32,15 @@ public sealed class VolumeMonitor : IDisposable
     public void Tick()
     {
         HashSet<string> now;
-        // A failed poll keeps the old set. Otherwise every volume would look unmounted on this
-        // tick and remounted on the next.
-        try { now = new HashSet<string>(Source(), StringComparer.OrdinalIgnoreCase); }
-        catch (IOException) { return; }
         List<string> fresh, gone;
+        // The poll is taken under the lock too, so a slow tick's older snapshot never replaces a
+        // newer one.
         lock (_lock)
         {
+            // A failed poll keeps the old set. Otherwise every volume would look unmounted on this
+            // tick and remounted on the next.
+            try { now = new HashSet<string>(Source(), StringComparer.OrdinalIgnoreCase); }
+            catch (IOException) { return; }
             fresh = now.Where(r => !_known.Contains(r)).ToList();
             gone = _known.Where(r => !now.Contains(r)).ToList();
             _known = now;

@@ -162,6 +162,7 @@ public sealed class AppModel : Observable, IDisposable
         // installed, returns at once.
         if (DownloadingModels || Smart.Store.Installed) return;
         DownloadingModels = true;
+        Raise(nameof(DownloadingModels));
         ModelStatus = "Downloading smart search… 0%";
         try
         {
@@ -1624,6 +1625,7 @@ public sealed class AppModel : Observable, IDisposable
     {
         if (DownloadingSpeech || SpeechModel.Installed) return;
         DownloadingSpeech = true;
+        Raise(nameof(DownloadingSpeech));
         SpeechStatus = "Downloading the speech model… 0%";
         try
         {

@@ -434,7 +434,7 @@ public partial class MainWindow : Window
     void OpenDrive_Click(object sender, RoutedEventArgs e)
     {
         if (_m.SelectedDrive?.Drive.MountRoot is { } root)
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"\"{root}\"") { UseShellExecute = false });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", $"\"{root}\"") { UseShellExecute = false })?.Dispose();
     }
 
     void Rescan_Click(object sender, RoutedEventArgs e)

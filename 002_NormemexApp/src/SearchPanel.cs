@@ -66,6 +66,8 @@ public partial class SearchPanel : Window
         _delay.Stop();
         if (Box.Text.Trim().Length == 0)
         {
+            // A search still running for the old text is made stale, so it cannot fill the list.
+            _gen++;
             List.ItemsSource = null;
             ResultsArea.Visibility = Visibility.Collapsed;
             return;

@@ -107,6 +107,42 @@ public class DriveTests
     }
 
     [Fact]
+    public void ANewNamePassWaitsForTheOneItSupersedes()
+    {
+        using var t = new TempCatalog();
+        var m = new DriveManager(t.Catalog);
+        using var gate = new ManualResetEventSlim();
+        var held = 0;
+        // The first pass is held at its first report.
+        m.OnEvent += e => { if (e is DriveEvent.Indexing && Interlocked.Exchange(ref held, 1) == 0) gate.Wait(); };
+        var d = m.AddFolder(t.Folder("A", ("a.txt", "1")))!;
+        Assert.True(SpinWait.SpinUntil(() => held == 1, 5000));
+        var second = m.Reindex(t.Catalog.Drive(d.Id)!)!;
+        Assert.False(second.Wait(300));
+        gate.Set();
+        second.Wait();
+    }
+
+    [Fact]
+    public void OverlappingPollsOfTheVolumesReportEachChangeOnce()
+    {
+        using var gate = new ManualResetEventSlim();
+        var polls = 0;
+        // The first poll is slow and sees the older state.
+        var monitor = new VolumeMonitor { Source = () => Interlocked.Increment(ref polls) == 1 && gate.Wait(5000) ? ["E"] : ["E", "F"] };
+        var events = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        monitor.OnMount += r => events.Enqueue("+" + r);
+        monitor.OnUnmount += r => events.Enqueue("-" + r);
+        var slow = Task.Run(monitor.Tick);
+        Assert.True(SpinWait.SpinUntil(() => polls == 1, 5000));
+        var next = Task.Run(monitor.Tick);
+        next.Wait(300);
+        gate.Set();
+        Task.WaitAll(slow, next);
+        Assert.Equal(["+E", "+F"], events);
+    }
+
+    [Fact]
     public void TheFreeVersionRefusesAThirdDrive()
     {
         using var t = new TempCatalog();

@@ -51,6 +51,8 @@ public class MetaTests
         WriteCameraJpeg(Path.Combine(folder, "shot.jpg"), "FUJIFILM", "X100V");
         MakeMedia("-i", "color=c=blue:s=3840x2160:r=30", "-t", "0.2", "-c:v", "libx264", "-preset", "ultrafast",
             "-pix_fmt", "yuv420p", Path.Combine(folder, "take.mp4"));
+        MakeMedia("-i", "sine=d=0.3", "-f", "lavfi", "-i", "color=c=red:s=64x48:d=0.04", "-map", "0", "-map", "1",
+            "-c:v", "mjpeg", "-disposition:v", "attached_pic", Path.Combine(folder, "podcast.mp4"));
         var card = SearchTests.Add(t, folder);
         var thumbs = new ThumbnailPass(t.Catalog, new FfmpegThumbs());
         foreach (var job in thumbs.NextJobs(10)) thumbs.Process(job);
@@ -62,6 +64,8 @@ public class MetaTests
         var lines = t.Catalog.MediaLines(files.Values);
         Assert.Equal("X100V · JPEG", lines[files["shot.jpg"].Id]);
         Assert.Equal("4K 30p · H.264", lines[files["take.mp4"].Id]);
+        // An mp4 that holds only sound takes no picture size from its cover art.
+        Assert.Null(files["podcast.mp4"].Width);
         // A sound file that is no recording says nothing, so it has no line.
         Assert.False(lines.ContainsKey(files["song.wav"].Id));
 

@@ -34,7 +34,8 @@ public class PassTests
     public void TheTextPassStoresTheTextOfPlainFilesAndPdfs()
     {
         using var t = new TempCatalog();
-        var d = SearchTests.Add(t, "A", ("notes.txt", "harbour lights at dusk"), ("scan.pdf", ""));
+        var d = SearchTests.Add(t, "A", ("notes.txt", "harbour lights at dusk"), ("scan.pdf", ""),
+            ("letter.rtf", @"{\rtf1{\*\revtbl{Unknown;}}Dear Ann}"));
         File.WriteAllBytes(Path.Combine(d.MountRoot!, "scan.pdf"), Pdf("Invoice for the lighthouse"));
         var pass = new TextPass(t.Catalog);
         // The pass's own query, behind its Personal gate.
@@ -43,6 +44,8 @@ public class PassTests
         var files = t.Catalog.Children(d.Id, "").ToDictionary(f => f.Name);
         Assert.Equal("harbour lights at dusk", t.Catalog.Text(files["notes.txt"].Id));
         Assert.Contains("lighthouse", t.Catalog.Text(files["scan.pdf"].Id));
+        // A destination the reader does not know is dropped with its group.
+        Assert.Equal("Dear Ann", t.Catalog.Text(files["letter.rtf"].Id));
         Assert.All(files.Values, f => Assert.Equal(1, f.PassText));
         // Short PDF text still wants OCR.
         Assert.Equal(0, files["scan.pdf"].PassOcr);
@@ -93,6 +96,38 @@ public class PassTests
             Assert.True(File.Exists(t.Catalog.Paths.ThumbPath(d.Id, f.Id)));
         });
         Assert.Equal(0, t.Catalog.Stats(d.Id).Pending.Thumbnails);
+    }
+
+    /// <summary>Hands out one batch of three jobs, each held until the gate opens.</summary>
+    sealed class HeldPass(Job job, ManualResetEventSlim gate) : IPass
+    {
+        public int Done;
+        bool _dealt;
+        public string Name => "held";
+        public IReadOnlyList<Job> NextJobs(int limit)
+        {
+            if (_dealt) return [];
+            _dealt = true;
+            return [job, job, job];
+        }
+        public void Process(Job j) { gate.Wait(); Interlocked.Increment(ref Done); }
+    }
+
+    [Fact]
+    public void DisposingTheSchedulerWhileItDealsABatchLetsTheBatchFinish()
+    {
+        using var t = new TempCatalog();
+        var d = SearchTests.Add(t, "A", ("a.txt", "x"));
+        using var gate = new ManualResetEventSlim();
+        var pass = new HeldPass(new Job(t.Catalog.Children(d.Id, "").Single(), d), gate);
+        var scheduler = new Scheduler(t.Catalog) { Workers = 1 };
+        scheduler.Passes.Add(pass);
+        scheduler.Start();
+        // One worker is on the first job, and the next waits to be dealt.
+        Assert.True(SpinWait.SpinUntil(() => scheduler.Working().Count == 1, 5000));
+        scheduler.Dispose();
+        gate.Set();
+        Assert.True(SpinWait.SpinUntil(() => pass.Done == 3, 5000));
     }
 
     [Fact]

@@ -52,6 +52,20 @@ public class SmartTests
     }
 
     [Fact]
+    public void AWholeModelInTheCatalogFolderWinsOverAWrongSizedCopyElsewhere()
+    {
+        using var t = new TempCatalog();
+        var store = new ModelStore(t.Catalog.Paths);
+        var elsewhere = Directory.CreateDirectory(Path.Combine(t.Root, "beside the app")).FullName;
+        store.AlsoLookIn.Add(elsewhere);
+        var vocab = ModelStore.Files.Single(f => f.Name == "minilm_l6_v2_vocab.txt");
+        File.WriteAllText(Path.Combine(elsewhere, vocab.Name), "cut short");
+        Directory.CreateDirectory(store.Folder);
+        using (var whole = File.Create(Path.Combine(store.Folder, vocab.Name))) whole.SetLength(vocab.Bytes);
+        Assert.Equal(Path.Combine(store.Folder, vocab.Name), store.Find(vocab.Name));
+    }
+
+    [Fact]
     public void WordPieceWrapsAndCutsToTheLimit()
     {
         using var t = new TempCatalog();

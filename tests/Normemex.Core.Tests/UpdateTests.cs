@@ -37,6 +37,9 @@ public class UpdateTests
         var offer = await Updater.CheckAsync(current, url);
         Assert.Equal(("1.5.0", "Faster search"), (offer!.Version.ToString(3), Assert.Single(offer.Notes)));
         Assert.Null(await Updater.CheckAsync(new Version(1, 5, 0), url));
+        // A two-part version is a whole one, down to its installer's name.
+        feed = Feed("1.6", "https://renratia.com/normemex/windows/Normemex-Setup-1.6.0.exe");
+        Assert.Equal("Normemex-Setup-1.6.0.exe", (await Updater.CheckAsync(current, url))!.FileName);
         feed = Feed("1.5.0", "https://renratia.com.example.net/Normemex-Setup-1.5.0.exe");
         Assert.Null(await Updater.CheckAsync(current, url));
     }

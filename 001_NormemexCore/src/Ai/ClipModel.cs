@@ -28,9 +28,16 @@ public sealed class ClipModel : IDisposable
         var tok = store.Find("clip_b32_tokenizer.json");
         if (v is null || t is null || tok is null) return null;
         // Only OnnxRuntimeException becomes null. Any other failure while loading propagates to
-        // the caller.
-        try { return new ClipModel(Session(v), Session(t), new ClipTokenizer(tok)); }
-        catch (OnnxRuntimeException) { return null; }
+        // the caller. Either way a session already made is released.
+        InferenceSession? vision = null, text = null;
+        try { vision = Session(v); text = Session(t); return new ClipModel(vision, text, new ClipTokenizer(tok)); }
+        catch (Exception e)
+        {
+            vision?.Dispose();
+            text?.Dispose();
+            if (e is OnnxRuntimeException) return null;
+            throw;
+        }
     }
 
     internal static InferenceSession Session(string path)

@@ -125,9 +125,9 @@ public sealed class FaceModels
                             // a server that cannot resume sends the whole file again; appending that to the partial
                             // would produce a copy the checksum then rejects
                             bool append = resp.StatusCode == HttpStatusCode.PartialContent;
-                            // The full body overwrites the partial, so progress counts from zero
-                            // again.
-                            if (!append) have = 0;
+                            // The full body overwrites the partial, so progress and the speed check
+                            // count from zero again.
+                            if (!append) have = startBytes = before = 0;
                             await using Stream src = await resp.Content.ReadAsStreamAsync(ct);
                             await using (var dst = new FileStream(tmp, append ? FileMode.Append : FileMode.Create,
                                              FileAccess.Write, FileShare.Read))

@@ -16,7 +16,7 @@ namespace Normemex.Core.Ai;
 public static class Ffmpeg
 {
     private static string? _path;
-    private static bool _looked;
+    private static volatile bool _looked;
 
     /// <summary>Where the binary is, or null when there is none on this machine. The search runs
     /// once and the answer sticks, so a later change of $PATH is not picked up until the app
@@ -28,7 +28,6 @@ public static class Ffmpeg
             // The result is cached even when it is null, so a missing binary is not searched for
             // again.
             if (_looked) return _path;
-            _looked = true;
             var exe = OperatingSystem.IsWindows() ? "ffmpeg.exe" : "ffmpeg";
             var candidates = new List<string>();
             var env = Environment.GetEnvironmentVariable("NORMEMEX_FFMPEG");
@@ -47,6 +46,9 @@ public static class Ffmpeg
             // override, then the app's tools folders, the catalog's tools folder, and last $PATH.
             // An override naming no file just falls through.
             _path = candidates.FirstOrDefault(File.Exists);
+            // Set only once the answer is in place, so a second thread never reads a null that
+            // was still being searched for.
+            _looked = true;
             return _path;
         }
     }
@@ -91,7 +93,8 @@ public static class Ffmpeg
         if (d.Success)
             dur = int.Parse(d.Groups[1].Value) * 3600 + int.Parse(d.Groups[2].Value) * 60 +
                   double.Parse(d.Groups[3].Value, CultureInfo.InvariantCulture);
-        var video = VideoRe.Match(text);
+        // Cover art is left out as in ParseMedia, so a recording never takes the picture's size.
+        var video = VideoRe.Match(string.Join("\n", text.Split('\n').Where(l => !AttachedPicRe.IsMatch(l))));
         if (video.Success)
         {
             w = int.Parse(video.Groups[1].Value);

@@ -31,14 +31,19 @@ public sealed class ModelStore
 
     public string? Find(string name)
     {
-        // Folder is searched last, so a copy in AlsoLookIn wins over the catalog's own. Find
-        // checks only that the file exists, not its size.
+        // Folder is searched last, so a copy in AlsoLookIn wins over the catalog's own. A copy of a
+        // listed model's exact size wins over any other, so a wrong-sized copy never hides a whole
+        // one; with no whole copy, the first that exists is used.
+        var bytes = Files.FirstOrDefault(f => f.Name == name)?.Bytes;
+        string? any = null;
         foreach (var dir in AlsoLookIn.Append(Folder))
         {
             var path = Path.Combine(dir, name);
-            if (File.Exists(path)) return path;
+            if (!File.Exists(path)) continue;
+            if (bytes is null || new FileInfo(path).Length == bytes) return path;
+            any ??= path;
         }
-        return null;
+        return any;
     }
 
     /// A model that is only *partially* downloaded must count as missing —

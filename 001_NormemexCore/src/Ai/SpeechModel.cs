@@ -42,14 +42,20 @@ public sealed class SpeechModel
             if (dir is not null) AlsoLookIn.Add(System.IO.Path.Combine(dir, "models"));
         }
 
-        // A model named in NORMEMEX_SPEECH_MODEL is looked for first.
+        // A model named in NORMEMEX_SPEECH_MODEL is looked for first: the file itself, whatever its
+        // name, or the folder it names.
         var handed = Environment.GetEnvironmentVariable("NORMEMEX_SPEECH_MODEL");
         if (handed is { Length: > 0 })
-            AlsoLookIn.Insert(0, System.IO.Path.GetDirectoryName(handed) ?? handed);
+        {
+            _handed = handed;
+            AlsoLookIn.Insert(0, Directory.Exists(handed) ? handed : System.IO.Path.GetDirectoryName(handed) ?? handed);
+        }
     }
 
+    readonly string? _handed;
+
     /// <summary>Where the model is on disk, or null if it isn't.</summary>
-    public string? Path =>
+    public string? Path => File.Exists(_handed) ? _handed :
         AlsoLookIn.Append(Folder).Select(d => System.IO.Path.Combine(d, FileName)).FirstOrDefault(File.Exists);
 
     /// <summary>

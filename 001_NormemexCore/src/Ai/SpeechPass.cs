@@ -110,6 +110,9 @@ public sealed class SpeechPass : IPass
             ok = false;
         }
 
+        // An engine that could not load heard nothing, so the file waits for it rather than
+        // being stored as silent.
+        if (!Engine.Available) return;
         if (!ok)
         {
             // Any failure stores nothing, including segments already transcribed from earlier
