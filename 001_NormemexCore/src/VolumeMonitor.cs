@@ -31,7 +31,6 @@ public sealed class VolumeMonitor : IDisposable
 
     public void Tick()
     {
-        HashSet<string> now;
         List<string> fresh, gone;
         // The poll is taken under the lock too, so a slow tick's older snapshot never replaces a
         // newer one.
@@ -39,6 +38,7 @@ public sealed class VolumeMonitor : IDisposable
         {
             // A failed poll keeps the old set. Otherwise every volume would look unmounted on this
             // tick and remounted on the next.
+            HashSet<string> now;
             try { now = new HashSet<string>(Source(), StringComparer.OrdinalIgnoreCase); }
             catch (IOException) { return; }
             fresh = now.Where(r => !_known.Contains(r)).ToList();

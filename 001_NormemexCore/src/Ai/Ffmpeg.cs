@@ -65,6 +65,7 @@ public static class Ffmpeg
     // Cover art muxed into the container shows up as a second "Video" stream. Without this the
     // picture can be reported as the recording's resolution.
     static readonly Regex AttachedPicRe = new(@"Video:.*\(attached pic\)", RegexOptions.Compiled);
+    static string WithoutCoverArt(string text) => string.Join("\n", text.Split('\n').Where(l => !AttachedPicRe.IsMatch(l)));
     static readonly Regex TimecodeRe = new(@"timecode\s*:\s*(\d{2}:\d{2}:\d{2}[:;]\d{2})", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     /// <summary>What one probe reads off a file. Rotation is already folded in - a phone held
@@ -93,8 +94,8 @@ public static class Ffmpeg
         if (d.Success)
             dur = int.Parse(d.Groups[1].Value) * 3600 + int.Parse(d.Groups[2].Value) * 60 +
                   double.Parse(d.Groups[3].Value, CultureInfo.InvariantCulture);
-        // Cover art is left out as in ParseMedia, so a recording never takes the picture's size.
-        var video = VideoRe.Match(string.Join("\n", text.Split('\n').Where(l => !AttachedPicRe.IsMatch(l))));
+        // Cover art is left out, so a recording never takes the picture's size.
+        var video = VideoRe.Match(WithoutCoverArt(text));
         if (video.Success)
         {
             w = int.Parse(video.Groups[1].Value);
@@ -156,7 +157,7 @@ public static class Ffmpeg
                   double.Parse(d.Groups[3].Value, CultureInfo.InvariantCulture);
         // Cover art is printed as a second "Video" stream, so its lines are dropped before the
         // video patterns look for the picture's size and cadence.
-        var streams = string.Join("\n", text.Split('\n').Where(l => !AttachedPicRe.IsMatch(l)));
+        var streams = WithoutCoverArt(text);
         var video = VideoRe.Match(streams);
         if (video.Success)
         {
