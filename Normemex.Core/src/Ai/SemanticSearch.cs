@@ -47,10 +47,10 @@ public sealed class SemanticSearch
         var lists = new List<List<(long, double)>>();
 
         if (Smart.Clip is { } clip)
-            lists.Add(Scan("clip-vit-b32", clip.EmbedText(text), ClipMin, q.Filters));
+            lists.Add(Scan(ClipModel.ModelName, clip.EmbedText(text), ClipMin, q.Filters));
 
         if (Smart.Sentence is { } sentence)
-            lists.Add(Scan("minilm-l6-v2", sentence.Embed(text), SentenceMin, q.Filters));
+            lists.Add(Scan(SentenceModel.ModelName, sentence.Embed(text), SentenceMin, q.Filters));
 
         // Ranks, not scores: the two models' cosines live on different
         // scales, so their lists are interleaved.
