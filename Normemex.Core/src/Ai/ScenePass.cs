@@ -73,7 +73,7 @@ public sealed class ScenePass : IPass
         }
         // One frame every two seconds, thinning out on long videos so that
         // no file yields more than MaxFrames.
-        var every = Math.Max(2.0, (duration ?? 0) / 600.0);
+        var every = Math.Max(2.0, (duration ?? 0) / MaxFrames);
         var scenes = new List<(double at, string tags, string text)>();
         float[]? last = null;
         float[]? lastLook = null;

@@ -37,7 +37,7 @@ public sealed class TagsPass : IPass
             : job.File.Kind == FileKind.Image && job.FullPath is { } orig && File.Exists(orig) ? orig
             : null;
         // 224 matches ClipModel.Size.
-        if (source is null || Loader.Load(source, 224) is not (var rgb, var w, var h))
+        if (source is null || Loader.Load(source, ClipModel.Size) is not (var rgb, var w, var h))
         {
             // No pixels to look at: mark the pass skipped so it is not retried.
             Catalog.SetPass("pass_tags", 2, job.File.Id); return;
