@@ -616,7 +616,7 @@ public sealed class FaceEngine : IDisposable
         {
             var exif = ImageMetadataReader.ReadMetadata(path).OfType<ExifIfd0Directory>().FirstOrDefault();
             // Only the first IFD0 directory is read.
-            return exif != null && exif.TryGetInt32(274, out int o) && o is >= 1 and <= 8 ? o : 1;
+            return exif != null && exif.TryGetInt32(ExifDirectoryBase.TagOrientation, out int o) && o is >= 1 and <= 8 ? o : 1;
         }
         catch (Exception ex) when (ex is MetadataExtractor.ImageProcessingException
             or IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)
