@@ -207,7 +207,7 @@ public sealed class FaceModels
                             hash = Convert.ToHexString(await SHA256.HashDataAsync(read, ct)).ToLowerInvariant();
                         // A mismatched file is deleted, so the next attempt starts from zero
                         // instead of resuming bad bytes.
-                        if (hash != (string)f.Sha256) { File.Delete(tmp); throw new InvalidDataException($"{f.FileName} didn't download correctly (checksum mismatch)."); }
+                        if (hash != f.Sha256) { File.Delete(tmp); throw new InvalidDataException($"{f.FileName} didn't download correctly (checksum mismatch)."); }
                         // Overwrites any file of the wrong size already in the folder.
                         File.Move(tmp, Path.Combine(Folder, f.FileName), true);
                         got = true; break;
