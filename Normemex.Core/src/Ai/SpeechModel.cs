@@ -123,8 +123,7 @@ public sealed class SpeechModel
                 // hashing.
                 await using (var check = File.OpenRead(tmp))
                 {
-                    var h = await SHA256.HashDataAsync(check, ct);
-                    hash = Convert.ToHexString(h).ToLowerInvariant();
+                    hash = Convert.ToHexString(await SHA256.HashDataAsync(check, ct)).ToLowerInvariant();
                 }
                 if (hash != Sha256)
                 {
