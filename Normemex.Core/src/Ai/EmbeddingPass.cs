@@ -1,6 +1,6 @@
 namespace Normemex.Core.Ai;
 
-/// Pass sv: one vector per file, generated from *everything we know about
+/// One vector per file, generated from *everything we know about
 /// it* — its name, its folder, its kind, its tags, and what is inside it.
 ///
 /// The tags are the whole reason text plus images are not enough: "where is

@@ -1,6 +1,6 @@
 namespace Normemex.Core.Ai;
 
-/// Pass sp: the labels CLIP sees in the image.
+/// The labels CLIP sees in the image.
 ///
 /// These are what stop a user from having to *name* a file to find it. A
 /// lake photo gets "lake, mountain, dock" stored, so searching "mountain"
