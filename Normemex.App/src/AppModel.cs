@@ -1167,7 +1167,7 @@ public sealed class AppModel : Observable, IDisposable
     {
         if (_filterCamera is not null) f.Media.Add(new(MediaWhat.Camera, _filterCamera));
         if (_filterResolution is not null) f.Media.Add(new(MediaWhat.Resolution, _filterResolution));
-        if (_filterRate is { } r) f.Media.Add(new(MediaWhat.Rate, R: r));
+        if (_filterRate is { } r) f.Media.Add(new(MediaWhat.Rate, Fps: r));
         if (_filterCodec is not null) f.Media.Add(new(MediaWhat.Codec, _filterCodec));
         if (_filterPerson is { } id) f.PersonIds.Add(id);
     }

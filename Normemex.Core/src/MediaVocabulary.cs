@@ -7,10 +7,10 @@ public enum MediaWhat { Camera, Resolution, Rate, Codec }
 
 /// <summary>
 /// One camera or format clause: <paramref name="Value"/> is the camera words or the name of the
-/// resolution or codec, <paramref name="R"/> the whole frame rate, and
+/// resolution or codec, <paramref name="Fps"/> the whole frame rate, and
 /// <paramref name="SaidAs"/> the words as typed, when they were typed.
 /// </summary>
-public sealed record MediaWord(MediaWhat What, string? Value = null, int R = 0, string? SaidAs = null);
+public sealed record MediaWord(MediaWhat What, string? Value = null, int Fps = 0, string? SaidAs = null);
 
 /// <summary>The format words a query can hold: "4k", "1080p", "30p", "24fps", "hevc", "prores".</summary>
 public static class MediaWords

@@ -196,7 +196,7 @@ public sealed class Searcher(Catalog catalog)
                 case MediaWhat.Camera when m.SaidAs is null: Add(Media("coalesce(m.model, m.make) = ?"), m.Value); break;
                 case MediaWhat.Camera: Add(Media("camera_is(coalesce(m.model, m.make), ?)"), m.Value); break;
                 case MediaWhat.Resolution: Add("f.kind = 'video' AND resolution_label(f.width, f.height) = ?", m.Value); break;
-                case MediaWhat.Rate: Add(Media("CAST(round(m.fps) AS INTEGER) = ?"), m.R); break;
+                case MediaWhat.Rate: Add(Media("CAST(round(m.fps) AS INTEGER) = ?"), m.Fps); break;
                 case MediaWhat.Codec: Add(Media("codec_family(m.codec, m.profile) = ?"), m.Value); break;
             }
         if (filters.PersonIds.Count > 0)

@@ -82,7 +82,7 @@ public class MetaTests
         Assert.Equal(["take.mp4"], Pro("4k 30p"));
         Assert.Empty(Pro("4k 24p"));
         Assert.Equal(["shot.jpg"], Pro("shot", new SearchFilters { Media = { new(MediaWhat.Camera, "X100V") } }));
-        var rate24 = new SearchFilters { Media = { new(MediaWhat.Rate, R: 24) } };
+        var rate24 = new SearchFilters { Media = { new(MediaWhat.Rate, Fps: 24) } };
         Assert.Empty(Pro("take", rate24));
         Assert.Equal("4K 30p · H.264", s.Find("take", null, true).Single().MediaLine);
 
@@ -122,8 +122,8 @@ public class MetaTests
         Assert.Equal(new MediaWord(MediaWhat.Resolution, "4K", 0, "4k"), MediaWords.Format("4k"));
         // "1080p" is a resolution, not a rate of 1080.
         Assert.Equal(MediaWhat.Resolution, MediaWords.Format("1080p")?.What);
-        Assert.Equal(30, MediaWords.Format("29.97p")?.R);
-        Assert.Equal(24, MediaWords.Format("24fps")?.R);
+        Assert.Equal(30, MediaWords.Format("29.97p")?.Fps);
+        Assert.Equal(24, MediaWords.Format("24fps")?.Fps);
         Assert.Equal("HEVC", MediaWords.Format("h265")?.Value);
         Assert.Null(MediaWords.Format("7p"));
         Assert.Null(MediaWords.Format("jpg"));
