@@ -24,7 +24,7 @@ internal sealed class FaceIndex
 	{
 		if (Loaded) return;
 		Ids.Clear(); Row.Clear(); Vectors.Clear();
-		foreach (var r in db.Query("SELECT id, vector FROM faces WHERE model = ? ORDER BY id", "auraface-v1"))
+		foreach (var r in db.Query("SELECT id, vector FROM faces WHERE model = ? ORDER BY id", Ai.FaceModels.Name))
 		{
 			var v = Decode(r.Blob("vector"));
 			if (v == null) continue;
