@@ -161,8 +161,8 @@ public static class SelectsExport
         foreach (var it in items)
         {
             // Asset start stays in the SOURCE asset timebase (ar/ai), which may differ from sn/sd when the asset was authored at a different rate.
-            var m = it.Select.Media; var (ar, ai) = AssetRate(m); var (minST, drop) = StartTimecode(m);
-            var startAssetDur = minST + Frames(it.Select.In, ar, ai);
+            var m = it.Select.Media; var (ar, ai) = AssetRate(m); var (stf, drop) = StartTimecode(m);
+            var startAssetDur = stf + Frames(it.Select.In, ar, ai);
             // Duration is the select length in the sequence timebase, while start stays in the
             // asset timebase. Offsets add up, so clips sit end to end with no gaps.
             var innerDur      = Math.Max(1, Frames(it.Select.Length, sn, sd));
