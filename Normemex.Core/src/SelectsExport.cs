@@ -144,8 +144,7 @@ public static class SelectsExport
             x.Append($"      <asset-clip ref=\"{AssetId(f.path)}\" name=\"{X(f.name)}\" start=\"{Rat(stf, ar, ai)}\" duration=\"{Rat(Math.Max(1, Frames(f.media.Duration, ar, ai)), ar, ai)}\"");
             if (f.media.HasVideo) x.Append($" format=\"{f.id}\"");
             x.Append($" tcFormat=\"{(drop ? "DF" : "NDF")}\">\n");
-            var clipsOfFile = items.Where(i => i.Path == f.path);
-            foreach (var it in clipsOfFile)
+            foreach (var it in items.Where(i => i.Path == f.path))
             {
                 // Keyword ranges are in the asset's timebase, shifted by the start timecode, so
                 // they line up with the asset-clip start above.
