@@ -183,9 +183,9 @@ public static class WindowsDisks
 		if (isSystemVolume) return false;
 		// Removable counts whatever the bus, even a virtual one, because it returns before the bus
 		// exclusion.
-		if (driveType == 2) return true;
+		if (driveType == DriveRemovable) return true;
 		// Remote, optical, RAM disk, unknown and no-root types never count.
-		if (driveType != 3) return false;
+		if (driveType != DriveFixed) return false;
 		// Virtual buses are rejected before the flags are checked, so a VHD that declares hotplug
 		// or removable media still is not external.
 		if (busType is BusVirtual or BusFileBackedVirtual or BusSpaces) return false;
@@ -347,7 +347,7 @@ public static class WindowsDisks
 		// For example "E:\" trims to "E:". A mount-folder root fails this check and gets bus 0
 		// with no hints.
 		if (volume.Length != 2 || volume[1] != ':')
-			return new DiskDetails(driveType, 0, false, false, null, null, null);
+			return new DiskDetails(driveType, BusUnknown, false, false, null, null, null);
 
 		// Access 0 asks for no read or write rights, because the queries only need a handle to the
 		// device. Sharing read and write avoids blocking other openers. The handle is disposed
@@ -356,10 +356,10 @@ public static class WindowsDisks
 		// If the open fails, the result keeps the drive type but reports bus unknown, no flags and
 		// unknown solid state.
 		if (device.IsInvalid)
-			return new DiskDetails(driveType, 0, false, false, null, null, null);
+			return new DiskDetails(driveType, BusUnknown, false, false, null, null, null);
 
 		// These defaults survive whenever a query below fails or returns too little.
-		var busType = 0;
+		var busType = BusUnknown;
 		var removable = false;
 		string? vendor = null, product = null;
 		var buffer = new byte[1024];
