@@ -87,12 +87,11 @@ public sealed class DriveManager : IDisposable
     {
         var full = Path.GetFullPath(path);
         // Strip a trailing separator so comparisons line up.
-        var t = Path.GetPathRoot(full);
+        var root = Path.GetPathRoot(full);
         // A root such as "C:\" keeps its separator; "D:\Photos\" becomes "D:\Photos".
-        if (t == null || full.Length > t.Length) full = full.TrimEnd('\\', '/');
+        if (root == null || full.Length > root.Length) full = full.TrimEnd('\\', '/');
 
         // A drive letter is a volume, not a folder.
-        var root = t;
         if (root != null && string.Equals(full.TrimEnd('\\', '/'), root.TrimEnd('\\', '/'),
                 StringComparison.OrdinalIgnoreCase))
         {
