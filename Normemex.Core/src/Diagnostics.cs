@@ -73,57 +73,57 @@ public sealed class Diagnostics
     /// <summary>The full report, assembled in memory.</summary>
     public static string Report(Catalog catalog, Scheduler? scheduler, string appVersion, string? licenseLine = null)
     {
-        var out_ = new StringBuilder();
-        out_.AppendLine("Normemex for Windows diagnostic report");
-        out_.AppendLine($"Made: {DateTime.Now:yyyy-MM-dd HH:mm:ss zzz}");
-        out_.AppendLine($"Normemex: {appVersion}");
-        out_.AppendLine($"Windows: {RuntimeInformation.OSDescription} ({RuntimeInformation.OSArchitecture})");
+        var text = new StringBuilder();
+        text.AppendLine("Normemex for Windows diagnostic report");
+        text.AppendLine($"Made: {DateTime.Now:yyyy-MM-dd HH:mm:ss zzz}");
+        text.AppendLine($"Normemex: {appVersion}");
+        text.AppendLine($"Windows: {RuntimeInformation.OSDescription} ({RuntimeInformation.OSArchitecture})");
         // Decimal units are used: 17,179,869,184 bytes shows as "17.2 GB".
-        out_.AppendLine($"Processor: {Environment.ProcessorCount} threads · Memory: {GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1_000_000_000.0:0.#} GB");
-        out_.AppendLine($"Plan: {catalog.Tier}{(licenseLine is null ? "" : " · " + licenseLine)}");
-        out_.AppendLine($"Catalog: {catalog.Paths.Root}");
+        text.AppendLine($"Processor: {Environment.ProcessorCount} threads · Memory: {GC.GetGCMemoryInfo().TotalAvailableMemoryBytes / 1_000_000_000.0:0.#} GB");
+        text.AppendLine($"Plan: {catalog.Tier}{(licenseLine is null ? "" : " · " + licenseLine)}");
+        text.AppendLine($"Catalog: {catalog.Paths.Root}");
         try
         {
             var info = new FileInfo(catalog.Paths.Database);
             // FileInfo.Length throws FileNotFoundException, an IOException, when the database is
             // missing, so the line is just left out.
-            out_.AppendLine($"Catalog file: {info.Length / 1_000_000.0:0.#} MB");
+            text.AppendLine($"Catalog file: {info.Length / 1_000_000.0:0.#} MB");
         }
         catch (IOException) { }
-        out_.AppendLine($"Smart search models: {(new Ai.ModelStore(catalog.Paths).Installed ? "installed" : "not installed")} · " +
+        text.AppendLine($"Smart search models: {(new Ai.ModelStore(catalog.Paths).Installed ? "installed" : "not installed")} · " +
                         $"Speech model: {(new Ai.SpeechModel(catalog.Paths).Installed ? "installed" : "not installed")} · " +
                         $"Speech transcripts: {(catalog.Setting("speechEnabled") == "1" ? "on" : "off")} · " +
                         $"FFmpeg: {(Ai.Ffmpeg.Available ? "found" : "not found")}");
 
-        out_.AppendLine();
-        out_.AppendLine("Drives");
+        text.AppendLine();
+        text.AppendLine("Drives");
         foreach (var d in catalog.Drives())
         {
             var s = catalog.Stats(d.Id);
             var (speechTotal, speechLeft) = catalog.SpeechProgress(d.Id);
-            out_.AppendLine($"  #{d.Id} {d.Name}: {(d.IsMounted ? "plugged in at " + d.MountPath : "unplugged")}{(d.Paused ? ", paused" : "")}" +
+            text.AppendLine($"  #{d.Id} {d.Name}: {(d.IsMounted ? "plugged in at " + d.MountPath : "unplugged")}{(d.Paused ? ", paused" : "")}" +
                             $", {d.Filesystem}{(d.Protocol is null ? "" : " over " + d.Protocol)}, {s.Files:N0} files");
-            out_.AppendLine($"     waiting: thumbnails {s.Pending.Thumbnails:N0}, text {s.Pending.Text:N0}, OCR {s.Pending.Ocr:N0}, tags {s.Pending.Tags:N0}, " +
+            text.AppendLine($"     waiting: thumbnails {s.Pending.Thumbnails:N0}, text {s.Pending.Text:N0}, OCR {s.Pending.Ocr:N0}, tags {s.Pending.Tags:N0}, " +
                             $"meaning {s.Pending.Embeddings:N0}, scenes {s.PendingScenes:N0}, speech {speechTotal - speechLeft:N0} of {speechTotal:N0}, " +
                             $"read failures {catalog.ReadFailureCount(d.Id):N0}");
         }
-        out_.AppendLine($"  copies still to check: {catalog.PendingHashes():N0}");
+        text.AppendLine($"  copies still to check: {catalog.PendingHashes():N0}");
 
-        out_.AppendLine();
-        out_.AppendLine("Working on right now");
+        text.AppendLine();
+        text.AppendLine("Working on right now");
         if (scheduler is not null)
         {
             var state = scheduler.State;
             // Paused takes precedence over the current pass.
-            out_.AppendLine($"  state: {state.Paused ?? state.Pass ?? "idle"}");
+            text.AppendLine($"  state: {state.Paused ?? state.Pass ?? "idle"}");
             foreach (var (task, file, since) in scheduler.Working())
-                out_.AppendLine($"  {task}: {file} · {(DateTime.UtcNow - since).TotalSeconds:0} s");
+                text.AppendLine($"  {task}: {file} · {(DateTime.UtcNow - since).TotalSeconds:0} s");
         }
-        else out_.AppendLine("  (background work isn't running in this program)");
+        else text.AppendLine("  (background work isn't running in this program)");
 
-        out_.AppendLine();
-        out_.AppendLine("Recent log");
-        out_.Append(Shared.Tail());
-        return out_.ToString();
+        text.AppendLine();
+        text.AppendLine("Recent log");
+        text.Append(Shared.Tail());
+        return text.ToString();
     }
 }
