@@ -70,12 +70,12 @@ public sealed partial record MediaInfo
     {
         // Null, zero or negative dimensions give no label.
         if (width is not > 0 || height is not > 0) return null;
-        var long_ = Math.Max(width.Value, height.Value);
+        var longEdge = Math.Max(width.Value, height.Value);
         // Buckets are scanned in order and the first minimum reached wins, so the array must stay
         // sorted by descending minimum; the maximum isn't read here. 3840×2160 gives 4K, and a
         // long edge under 1200 gives SD.
         foreach (var (label, min, _) in ResolutionBuckets)
-            if (long_ >= min) return label;
+            if (longEdge >= min) return label;
         return "SD";
     }
 
