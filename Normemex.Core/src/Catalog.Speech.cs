@@ -23,5 +23,5 @@ public sealed partial class Catalog
     /// <summary>Video and audio whose speech pass finished without a transcript are listened to again.</summary>
     public void RequeueSpeech() => Write(db => db.Execute(
         "UPDATE files SET pass_speech = 0 WHERE is_dir = 0 AND kind IN ('video', 'audio') AND pass_speech = ?",
-        PassStatus.SkippedTooBig));
+        PassStatus.Skipped));
 }

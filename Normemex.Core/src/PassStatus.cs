@@ -4,5 +4,5 @@ namespace Normemex.Core.Scan;
 public static class PassStatus
 {
     /// <summary>Finished without a result (too big, gone, or unreadable), so the file is not picked again.</summary>
-    public const int SkippedTooBig = 2;
+    public const int Skipped = 2;
 }

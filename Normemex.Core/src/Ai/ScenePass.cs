@@ -56,7 +56,7 @@ public sealed class ScenePass : IPass
         if (Smart.Clip is not { } clip || job.FullPath is null) return;
         if (!File.Exists(job.FullPath))
         {
-            Catalog.SetPass("pass_scene", PassStatus.SkippedTooBig, job.File.Id);
+            Catalog.SetPass("pass_scene", PassStatus.Skipped, job.File.Id);
             return;
         }
 
@@ -124,7 +124,7 @@ public sealed class ScenePass : IPass
         // nothing to show is marked skipped.
         if (!ok && scenes.Count == 0)
         {
-            Catalog.SetPass("pass_scene", PassStatus.SkippedTooBig, job.File.Id);
+            Catalog.SetPass("pass_scene", PassStatus.Skipped, job.File.Id);
             return;
         }
 

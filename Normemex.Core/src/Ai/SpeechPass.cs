@@ -81,7 +81,7 @@ public sealed class SpeechPass : IPass
         if (job.FullPath is not { } path) return;
         if (!File.Exists(path))
         {
-            Catalog.SetPass("pass_speech", PassStatus.SkippedTooBig, job.File.Id);
+            Catalog.SetPass("pass_speech", PassStatus.Skipped, job.File.Id);
             return;
         }
 
@@ -117,7 +117,7 @@ public sealed class SpeechPass : IPass
         {
             // Any failure stores nothing, including segments already transcribed from earlier
             // chunks.
-            Catalog.SetPass("pass_speech", PassStatus.SkippedTooBig, job.File.Id);
+            Catalog.SetPass("pass_speech", PassStatus.Skipped, job.File.Id);
             return;
         }
 
