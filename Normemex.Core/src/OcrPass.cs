@@ -1,4 +1,5 @@
 using Docnet.Core.Exceptions;
+using Normemex.Core.Scan;
 
 namespace Normemex.Core;
 
@@ -36,7 +37,7 @@ public sealed class OcrPass(Catalog catalog, IOcrEngine engine) : IPass
             return;
         if (!File.Exists(path))
         {
-            Catalog.SetPass("pass_ocr", 2, job.File.Id);
+            Catalog.SetPass("pass_ocr", PassStatus.Skipped, job.File.Id);
             return;
         }
         var text = new System.Text.StringBuilder();

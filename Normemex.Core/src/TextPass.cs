@@ -1,3 +1,5 @@
+using Normemex.Core.Scan;
+
 namespace Normemex.Core;
 
 /// <summary>Native text extraction pass: stores the text read straight from each file.</summary>
@@ -23,13 +25,13 @@ public sealed class TextPass(Catalog catalog) : IPass
         if (!File.Exists(fullPath))
         {
             // A missing file is marked 2, so it is not picked again.
-            Catalog.SetPass("pass_text", 2, job.File.Id);
+            Catalog.SetPass("pass_text", PassStatus.Skipped, job.File.Id);
             return;
         }
         string? text = TextExtractor.Extract(fullPath, job.File.Ext);
         Catalog.StoreText(job.File.Id, text, "native", "pass_text");
         // A PDF with enough native text needs no OCR
         if (job.File.Ext == "pdf" && text is not null && text.Length > 200)
-            Catalog.SetPass("pass_ocr", 2, job.File.Id);
+            Catalog.SetPass("pass_ocr", PassStatus.Skipped, job.File.Id);
     }
 }

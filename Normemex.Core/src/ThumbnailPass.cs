@@ -1,3 +1,5 @@
+using Normemex.Core.Scan;
+
 namespace Normemex.Core;
 
 /// <summary>Dimensions and duration reported by a thumbnail maker.</summary>
@@ -32,7 +34,7 @@ public sealed class ThumbnailPass(Catalog catalog, IThumbnailMaker maker) : IPas
         // A path that exists as either a file or a directory goes ahead.
         if (!File.Exists(source) && !Directory.Exists(source))
         {
-            Finish(job, 2, null); // gone
+            Finish(job, PassStatus.Skipped, null); // gone
             return;
         }
         string output = Catalog.Paths.ThumbPath(job.Drive.Id, job.File.Id);
@@ -44,7 +46,7 @@ public sealed class ThumbnailPass(Catalog catalog, IThumbnailMaker maker) : IPas
             // Success needs both the returned info and the output file. Anything else is recorded
             // as state 2.
             bool ok = info is not null && File.Exists(output);
-            Finish(job, ok ? 1 : 2, info);
+            Finish(job, ok ? 1 : PassStatus.Skipped, info);
             // Any completed attempt, including state 2, clears an earlier read failure.
             Catalog.ClearReadFailure(job.File.Id);
         }
@@ -53,11 +55,11 @@ public sealed class ThumbnailPass(Catalog catalog, IThumbnailMaker maker) : IPas
             // Locked or read error: recorded for a later retry.
             Catalog.RecordReadFailure(job.File.Id, job.Drive.Id, e.Message);
             // The pass is closed as 2. A later retry depends on the recorded failure.
-            Finish(job, 2, null);
+            Finish(job, PassStatus.Skipped, null);
         }
         catch (UnauthorizedAccessException)
         {
-            Finish(job, 2, null);
+            Finish(job, PassStatus.Skipped, null);
         }
     }
 
