@@ -432,7 +432,7 @@ public sealed class AppModel : Observable, IDisposable
 
     public bool FolderIsEmpty => Entries.Count == 0;
 
-    private string Summary(Drive d, DriveStats stats, (int Listened, int Left) speechProgress)
+    private string Summary(Drive d, DriveStats stats, (int Total, int Left) speechProgress)
     {
         // Free space is clamped at zero in case used bytes exceed the total. A total of 0 means
         // unknown, and no space is shown.
