@@ -1665,7 +1665,7 @@ public sealed class AppModel : Observable, IDisposable
         // The catalog rejects a bad range with an ArgumentException, and its message is what the
         // person sees.
         try { Catalog.AddSelect(e.File.Id, tIn, tOut, note, media); }
-        catch (ArgumentException fix) { return fix.Message; }
+        catch (ArgumentException ex) { return ex.Message; }
         SelectsChanged?.Invoke();
         return null;
     }
