@@ -1900,10 +1900,9 @@ public sealed class AppModel : Observable, IDisposable
         // Nothing waiting wins over paused. A finished drive is never shown as paused.
         if (waiting == 0)
         {
-            var (mark, n, tip) = d.IsMounted
+            return d.IsMounted
                 ? ("done", 1, "Everything that needs this drive is done. Safe to unplug.")
                 : ("indexed", 1, "Fully read. Everything is searchable with the drive unplugged.");
-            return (mark, n, tip);
         }
         if (paused || d.Paused) return ("paused", fraction, $"Paused at {pct}%.");
         if (!d.IsMounted) return ("partial", fraction, $"{pct}% done. The rest is read the next time it's plugged in.");
