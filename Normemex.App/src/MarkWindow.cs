@@ -311,11 +311,11 @@ public sealed class MarkWindow : Window
 
     private void Add()
     {
-        var jump = Ux.ParseTime(_in.Text);
+        var start = Ux.ParseTime(_in.Text);
         var stop = Ux.ParseTime(_out.Text);
         // Both fields must parse. The out box starts empty, so Enter does nothing until an out
         // point exists.
-        if (jump is not { } from || stop is not { } to)
+        if (start is not { } from || stop is not { } to)
         {
             _message.Text = "Mark an in point and an out point first (I and O), or type them as minutes:seconds.";
             return;
