@@ -1,3 +1,5 @@
+using Normemex.Core.Scan;
+
 namespace Normemex.Core.Ai;
 
 /// The labels CLIP sees in the image.
@@ -36,11 +38,10 @@ public sealed class TagsPass : IPass
         string? source = File.Exists(thumb) ? thumb
             : job.File.Kind == FileKind.Image && job.FullPath is { } orig && File.Exists(orig) ? orig
             : null;
-        // 224 matches ClipModel.Size.
         if (source is null || Loader.Load(source, ClipModel.Size) is not (var rgb, var w, var h))
         {
             // No pixels to look at: mark the pass skipped so it is not retried.
-            Catalog.SetPass("pass_tags", 2, job.File.Id); return;
+            Catalog.SetPass("pass_tags", PassStatus.Skipped, job.File.Id); return;
         }
 
         var image = clip.EmbedImage(rgb, w, h);
