@@ -15,7 +15,7 @@ public static class Pixels
         var left = (nw - size) / 2;
         var top = (nh - size) / 2;
 
-        var out_ = new float[3 * size * size];
+        var chw = new float[3 * size * size];
         var plane = size * size;
         for (var oy = 0; oy < size; oy++)
         {
@@ -38,11 +38,11 @@ public static class Pixels
                           +      fy * ((1 - fx) * rgb[(y1 * w + x0) * 3 + c] + fx * rgb[(y1 * w + x1) * 3 + c]);
                     var f = (float)(v / 255);
                     // CHW layout: the whole red plane, then green, then blue.
-                    out_[c * plane + oy * size + ox] = mean is null || std is null ? f : (f - mean[c]) / std[c];
+                    chw[c * plane + oy * size + ox] = mean is null || std is null ? f : (f - mean[c]) / std[c];
                 }
             }
         }
-        return out_;
+        return chw;
     }
 
     /// BGRA → RGB, dropping alpha.
